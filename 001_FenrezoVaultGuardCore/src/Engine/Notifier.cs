@@ -1,0 +1,84 @@
+/*
+ * Builds a plain-text e-mail report after a backup run, deciding from the run status and the mail
+ * settings whether to send it at all. NotifyRunAsync composes the subject and body and passes them
+ * to SendAsync, which opens a new SMTP connection for each message.
+ */
+using System.Net;
+using System.Net.Mail;
+using Fenrezo.VaultGuard.Core.Models;
+using Fenrezo.VaultGuard.Core.Storage;
+using Fenrezo.VaultGuard.Core.Util;
+
+namespace Fenrezo.VaultGuard.Core.Engine;
+
+/// <summary>E-mail notifications.</summary>
+public static class Notifier
+{
+    public static async Task NotifyRunAsync(EmailSettings e, RunRecord r)
+    {
+        if (!e.Enabled) return;
+        // Suspicious runs always send and cancelled runs never do, whatever the settings say. Any
+        // status not listed here uses the failure setting.
+        var send = r.Status switch
+        {
+            RunStatus.Success => e.NotifyOnSuccess,
+            RunStatus.Warning => e.NotifyOnWarning,
+            RunStatus.Suspicious => true,
+            RunStatus.Cancelled => false,
+            _ => e.NotifyOnFailure
+        };
+        if (!send) return;
+
+        var subject = r.Status == RunStatus.Suspicious
+            ? $"[VaultGuard] RANSOMWARE ALERT – {r.JobName} on {Environment.MachineName}"
+            : $"[VaultGuard] {r.Status}: {r.JobName} on {Environment.MachineName}";
+        var body = new System.Text.StringBuilder();
+        body.AppendLine($"Job:       {r.JobName}");
+        body.AppendLine($"Computer:  {Environment.MachineName}");
+        body.AppendLine($"Status:    {r.Status}");
+        body.AppendLine($"Started:   {r.StartUtc.ToLocalTime():yyyy-MM-dd HH:mm:ss}");
+        body.AppendLine($"Duration:  {r.Duration}");
+        body.AppendLine($"Type:      {r.BackupType}");
+        body.AppendLine($"Files:     {r.FilesIncluded:N0} included, {r.FilesSkipped:N0} skipped, archive {Format.Bytes(r.ArchiveBytes)}");
+        body.AppendLine($"Message:   {r.Message}");
+        body.AppendLine();
+        foreach (var d in r.Destinations) body.AppendLine($"  • {d.Name}: {d.Status} {d.Message}");
+        body.AppendLine();
+        body.AppendLine("Log (warnings and errors):");
+        // Only log lines tagged as warnings or errors are included, capped at the first 60 to keep
+        // the message bounded.
+        foreach (var l in r.Log.Where(x => x.Contains("[WARN]") || x.Contains("[ERROR]")).Take(60))
+            body.AppendLine(l);
+        body.AppendLine();
+        body.AppendLine("--");
+        body.AppendLine($"Fenrezo VaultGuard {AppInfo.Version} – Fenrezo Systems");
+
+        // A failed send is only written to the file log, so errors from sending never leave this
+        // method.
+        try { await SendAsync(e, subject, body.ToString()); }
+        catch (Exception ex) { FileLog.Write($"E-mail notification failed: {ex.Message}"); }
+    }
+
+    /// <summary>Send an e-mail; throws on error so callers can show it.</summary>
+    public static async Task SendAsync(EmailSettings e, string subject, string body)
+    {
+        // Timeout is in milliseconds, so a send gives up after 60 seconds.
+        using var client = new SmtpClient(e.SmtpHost, e.SmtpPort)
+        {
+            EnableSsl = e.UseSsl,
+            Timeout = 60000
+        };
+        // Credentials are set only when a username is configured, and the stored password is
+        // unprotected just before use.
+        if (!string.IsNullOrWhiteSpace(e.Username))
+            client.Credentials = new NetworkCredential(e.Username, SecretProtector.Unprotect(e.ProtectedPassword));
+        // MailMessage takes comma-separated recipients, so semicolon-separated lists are converted
+        // first.
+        using var msg = new MailMessage(e.From, e.To.Replace(';', ','))
+        {
+            Subject = subject,
+            Body = body
+        };
+        await client.SendMailAsync(msg);
+    }
+}

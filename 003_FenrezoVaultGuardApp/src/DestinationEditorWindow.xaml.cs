@@ -1,0 +1,427 @@
+/*
+ * Edits a DestinationDefinition through a WPF form with one panel per destination type. The
+ * constructor copies the saved values into every panel, and the type and provider combos then
+ * decide which panel is visible and which endpoint defaults apply. BuildFromUi is the only place
+ * that turns the controls back into a definition. Test_Click and Ok_Click first run it on a
+ * DeepClone result and check it with Validate; only Ok_Click, once its checks pass, writes into
+ * Destination itself and sets DialogResult.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+using Fenrezo.VaultGuard.Core.Destinations;
+using Fenrezo.VaultGuard.Core.Licensing;
+using Fenrezo.VaultGuard.Core.Models;
+using Microsoft.Win32;
+
+namespace Fenrezo.VaultGuard.App;
+
+public partial class DestinationEditorWindow : Window
+{
+    /// <summary>
+    /// The object passed to the constructor. Ok_Click writes into it only after the Pro and
+    /// validation checks pass; Test and Cancel leave it unchanged.
+    /// </summary>
+    public DestinationDefinition Destination { get; }
+
+    /// <summary>
+    /// Each type label gets Ui.ProTag appended, using EditionPolicy.IsProDestination for that type.
+    /// The constructor looks up the saved type in this array with First, which throws for a type
+    /// not listed here.
+    /// </summary>
+    private readonly Choice<DestinationType>[] Types = new[]
+        {
+            new Choice<DestinationType>("Local folder / external USB disk", DestinationType.Local),
+            new Choice<DestinationType>("NAS / network share (SMB)", DestinationType.Nas),
+            new Choice<DestinationType>("Cloud: S3 compatible (Backblaze B2, Wasabi, AWS S3, Cloudflare R2, MinIO…)", DestinationType.S3),
+            new Choice<DestinationType>("SFTP server", DestinationType.Sftp)
+        }.Select(c => c with { Label = c.Label + Ui.ProTag(EditionPolicy.IsProDestination(c.Value)) }).ToArray();
+
+    public DestinationEditorWindow(DestinationDefinition d)
+    {
+        InitializeComponent();
+        Destination = d;
+        TypeCombo.ItemsSource = Types;
+        ProviderCombo.ItemsSource = Providers;
+        LockMode.ItemsSource = new Choice<ObjectLockMode>[]
+        {
+            new("Compliance (strict)", ObjectLockMode.Compliance),
+            new("Governance", ObjectLockMode.Governance)
+        };
+
+        DestName.Text = d.Name;
+        DestEnabled.IsChecked = d.Enabled;
+
+        // Path is shared by all four types and Username by NAS and SFTP, so each is loaded only
+        // into the panel that matches d.Type. The other boxes start empty instead of showing, say,
+        // an S3 prefix as a UNC path.
+        LocalPath.Text = d.Type == DestinationType.Local ? d.Path : "";
+        VolumeLabel.Text = d.VolumeLabel;
+        HardenAcl.IsChecked = d.HardenAcl;
+        OfflineIdle.IsChecked = d.OfflineWhenIdle;
+        DiskId.Text = d.DiskUniqueId;
+
+        SharePath.Text = d.Type == DestinationType.Nas ? d.Path : "";
+        ShareUser.Text = d.Type == DestinationType.Nas ? d.Username : "";
+
+        S3Endpoint.Text = d.Endpoint;
+        S3Region.Text = d.Region;
+        S3Bucket.Text = d.Bucket;
+        S3Prefix.Text = d.Type == DestinationType.S3 ? d.Path : "";
+        S3Key.Text = d.AccessKey;
+        LockDays.Text = d.ObjectLockDays.ToString();
+        // Index 0 is Compliance and index 1 is Governance, matching the order of the list assigned
+        // above; any other saved mode shows as Governance.
+        LockMode.SelectedIndex = d.ObjectLockMode == ObjectLockMode.Compliance ? 0 : 1;
+
+        SftpHost.Text = d.Host;
+        // A port of 0 or below is shown as the SFTP default 22.
+        SftpPort.Text = (d.Port > 0 ? d.Port : 22).ToString();
+        SftpUser.Text = d.Type == DestinationType.Sftp ? d.Username : "";
+        SftpKey.Text = d.PrivateKeyPath;
+        SftpPath.Text = d.Type == DestinationType.Sftp ? d.Path : "";
+        SftpFingerprint.Text = d.HostKeyFingerprint;
+
+        // This is set after the name and fields are filled, so the Type_Changed call it raises
+        // sees the saved name and only replaces it if it is empty or a stock default.
+        TypeCombo.SelectedItem = Types.First(t => t.Value == d.Type);
+        if (d.Type == DestinationType.S3)
+        {
+            ProviderCombo.SelectedItem = !string.IsNullOrEmpty(d.Endpoint)
+                ? Providers.FirstOrDefault(p => p.Match.Length > 0 && d.Endpoint.Contains(p.Match, StringComparison.OrdinalIgnoreCase)) ?? Providers[^1]
+                : Providers[2];
+        }
+        // Called directly so DiskIdPanel matches the saved checkbox state, because Click is not
+        // raised when IsChecked is set in code.
+        OfflineIdle_Click(this, new RoutedEventArgs());
+        if (!Ui.IsPro)
+        {
+            // Only the control is disabled; a saved checked state stays checked and BuildFromUi
+            // still writes it back.
+            OfflineIdle.IsEnabled = false; // Pro (disk protection)
+            OfflineIdle.Content += Ui.ProTag(true);
+        }
+    }
+
+    /// <summary>
+    /// Falls back to Local when no type is selected.
+    /// </summary>
+    private DestinationType SelectedType => (TypeCombo.SelectedItem as Choice<DestinationType>)?.Value ?? DestinationType.Local;
+
+    private sealed record Provider(string Name, string Endpoint, string Region, string Hint, string Match)
+    {
+        /// <summary>
+        /// The provider combo has no DisplayMemberPath, so this override supplies the text shown
+        /// for each entry.
+        /// </summary>
+        public override string ToString() => Name;
+    }
+
+    #region Providers
+
+    private static readonly Provider[] Providers =
+    {
+        new("Backblaze B2", "https://s3.us-west-004.backblazeb2.com", "us-west-004",
+            "Backblaze B2: use the 'S3 Endpoint' shown on the bucket page (region = part after 's3.'). Create the bucket with 'Object Lock' enabled and an application key limited to this bucket.", "backblazeb2"),
+        new("Wasabi", "https://s3.eu-central-1.wasabisys.com", "eu-central-1",
+            "Wasabi: endpoint s3.<region>.wasabisys.com. Enable Object Lock when creating the bucket.", "wasabisys"),
+        new("Amazon S3", "", "eu-central-1",
+            "Amazon S3: leave the endpoint empty and set the region.", "amazonaws"),
+        new("Cloudflare R2", "https://<ACCOUNT_ID>.r2.cloudflarestorage.com", "auto",
+            "Cloudflare R2: region 'auto'. Use bucket lock rules in the R2 dashboard for immutability (set Object Lock days to 0 here).", "r2.cloudflarestorage"),
+        new("iDrive e2 / MinIO / other", "https://", "us-east-1",
+            "Any S3 compatible service: enter its endpoint URL and region.", "")
+    };
+
+    #endregion
+
+    private void Type_Changed(object sender, SelectionChangedEventArgs e)
+    {
+        var t = SelectedType;
+        LocalPanel.Visibility = t == DestinationType.Local ? Visibility.Visible : Visibility.Collapsed;
+        SharePanel.Visibility = t == DestinationType.Nas ? Visibility.Visible : Visibility.Collapsed;
+        S3Panel.Visibility = t == DestinationType.S3 ? Visibility.Visible : Visibility.Collapsed;
+        SftpPanel.Visibility = t == DestinationType.Sftp ? Visibility.Visible : Visibility.Collapsed;
+
+        // The name is replaced only while it is empty or one of the stock names, so a name the
+        // user typed survives a change of type.
+        if (DestName.Text is "" or "Destination" or "Backup disk" or "NAS" or "Cloud" or "SFTP")
+        {
+            DestName.Text = t switch
+            {
+                DestinationType.Local => "Backup disk",
+                DestinationType.Nas => "NAS",
+                DestinationType.S3 => "Cloud",
+                _ => "SFTP"
+            };
+        }
+
+        // The first time S3 is chosen with no provider and an empty endpoint, Backblaze B2 is
+        // selected; that selection raises Provider_Changed, which fills in its endpoint and
+        // region.
+        if (t == DestinationType.S3 && ProviderCombo.SelectedItem == null && string.IsNullOrEmpty(S3Endpoint.Text))
+        {
+            ProviderCombo.SelectedIndex = 0;
+        }
+    }
+
+    private void Provider_Changed(object sender, SelectionChangedEventArgs e)
+    {
+        if (ProviderCombo.SelectedItem is Provider p)
+        {
+            ProviderHint.Text = p.Hint;
+            // While the constructor runs, IsLoaded is false, so the endpoint and region are
+            // overwritten only when the endpoint box is empty. This keeps a saved endpoint when
+            // the provider is preselected. Once the window is loaded, every provider choice
+            // replaces both fields.
+            if (IsLoaded || string.IsNullOrEmpty(S3Endpoint.Text))
+            {
+                S3Endpoint.Text = p.Endpoint;
+                S3Region.Text = p.Region;
+            }
+        }
+    }
+
+    private void OfflineIdle_Click(object sender, RoutedEventArgs e)
+        => DiskIdPanel.Visibility = OfflineIdle.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
+
+    private void BrowseLocal_Click(object sender, RoutedEventArgs e)
+    {
+        var dlg = new OpenFolderDialog();
+        if (dlg.ShowDialog(this) == true)
+        {
+            LocalPath.Text = dlg.FolderName;
+        }
+    }
+
+    private void DetectLabel_Click(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            // GetFullPath resolves relative input against the current directory, and GetPathRoot
+            // gives, for example, "E:\" for "E:\Backups". An empty folder box throws here and
+            // lands in the catch below.
+            var root = Path.GetPathRoot(Path.GetFullPath(LocalPath.Text));
+            var drive = new DriveInfo(root!);
+            if (string.IsNullOrEmpty(drive.VolumeLabel))
+            {
+                Ui.Info(this, $"Drive {root} has no volume label. Set one in Explorer (right-click ▸ Rename), then detect again.");
+                return;
+            }
+            VolumeLabel.Text = drive.VolumeLabel;
+            // Takes the first character of the Windows folder, for example "C" from "C:\Windows".
+            // A Fixed drive whose root starts with that letter is taken to be the system disk.
+            if (drive.DriveType == DriveType.Fixed && root!.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.Windows)[..1], StringComparison.OrdinalIgnoreCase))
+            {
+                Ui.Warn(this, "This folder is on the Windows system disk. A backup on the same disk does not protect against disk failure – use an external disk or NAS.");
+            }
+        }
+        catch (Exception ex)
+        {
+            Ui.Error(this, "Enter a valid folder first.\n" + ex.Message);
+        }
+    }
+
+    private async void DetectDisk_Click(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            var root = Path.GetPathRoot(Path.GetFullPath(LocalPath.Text));
+            // A UNC root such as "\\server\share" has no drive letter to pass as root[0], so only
+            // local drive roots go on to the lookup.
+            if (string.IsNullOrEmpty(root) || root.StartsWith("\\\\"))
+            {
+                throw new InvalidOperationException("Choose a folder on the external disk first.");
+            }
+            // The window stays disabled while the lookup is awaited; finally re-enables it on both
+            // success and failure.
+            IsEnabled = false;
+            DiskId.Text = await DiskHelper.GetDiskUniqueIdAsync(root[0], CancellationToken.None);
+            if (string.IsNullOrEmpty(VolumeLabel.Text))
+            {
+                // Reuses the label detection only when no label has been entered, so a typed label
+                // is not overwritten.
+                DetectLabel_Click(sender, e);
+            }
+        }
+        catch (Exception ex)
+        {
+            Ui.Error(this, "Detection failed:\n" + ex.Message);
+        }
+        finally
+        {
+            IsEnabled = true;
+        }
+    }
+
+    private void BrowseKey_Click(object sender, RoutedEventArgs e)
+    {
+        var dlg = new OpenFileDialog { Filter = "Private keys|*.*" };
+        if (dlg.ShowDialog(this) == true)
+        {
+            SftpKey.Text = dlg.FileName;
+        }
+    }
+
+    /// <summary>
+    /// Writes only the fields of the selected type, so fields used only by other types keep their
+    /// old values. An empty PasswordBox leaves the stored protected secret as it is. The
+    /// constructor never fills these boxes, so leaving one blank keeps the existing secret.
+    /// </summary>
+    private DestinationDefinition BuildFromUi(DestinationDefinition d)
+    {
+        d.Type = SelectedType;
+        d.Name = DestName.Text.Trim();
+        d.Enabled = DestEnabled.IsChecked == true;
+        switch (d.Type)
+        {
+            case DestinationType.Local:
+                d.Path = LocalPath.Text.Trim();
+                d.VolumeLabel = VolumeLabel.Text.Trim();
+                d.HardenAcl = HardenAcl.IsChecked == true;
+                d.OfflineWhenIdle = OfflineIdle.IsChecked == true;
+                d.DiskUniqueId = DiskId.Text.Trim();
+                break;
+            case DestinationType.Nas:
+                d.Path = SharePath.Text.Trim();
+                d.Username = ShareUser.Text.Trim();
+                if (SharePassword.Password.Length > 0)
+                {
+                    d.ProtectedPassword = Fenrezo.VaultGuard.Core.Util.SecretProtector.Protect(SharePassword.Password);
+                }
+                break;
+            case DestinationType.S3:
+                d.Endpoint = S3Endpoint.Text.Trim();
+                d.Region = S3Region.Text.Trim();
+                d.Bucket = S3Bucket.Text.Trim();
+                d.Path = S3Prefix.Text.Trim();
+                d.AccessKey = S3Key.Text.Trim();
+                if (S3Secret.Password.Length > 0)
+                {
+                    d.ProtectedSecretKey = Fenrezo.VaultGuard.Core.Util.SecretProtector.Protect(S3Secret.Password);
+                }
+                // The lock days are parsed with 0 passed alongside the bounds 0 and 36500.
+                d.ObjectLockDays = Ui.ParseInt(LockDays.Text, 0, 0, 36500);
+                d.ObjectLockMode = (LockMode.SelectedItem as Choice<ObjectLockMode>)?.Value ?? ObjectLockMode.Compliance;
+                break;
+            case DestinationType.Sftp:
+                d.Host = SftpHost.Text.Trim();
+                // The bounds 1 and 65535 span the valid TCP port range, with 22 passed alongside
+                // them.
+                d.Port = Ui.ParseInt(SftpPort.Text, 22, 1, 65535);
+                d.Username = SftpUser.Text.Trim();
+                if (SftpPassword.Password.Length > 0)
+                {
+                    d.ProtectedPassword = Fenrezo.VaultGuard.Core.Util.SecretProtector.Protect(SftpPassword.Password);
+                }
+                d.PrivateKeyPath = SftpKey.Text.Trim();
+                d.Path = SftpPath.Text.Trim();
+                d.HostKeyFingerprint = SftpFingerprint.Text.Trim();
+                break;
+        }
+        return d;
+    }
+
+    /// <summary>
+    /// Returns the first failing rule's message, or null when the definition is acceptable. Name,
+    /// Path, Bucket and the other text fields were trimmed in BuildFromUi, so input made only of
+    /// spaces counts as empty.
+    /// </summary>
+    private string? Validate(DestinationDefinition d)
+    {
+        if (d.Name.Length == 0)
+        {
+            return "Enter a name.";
+        }
+        switch (d.Type)
+        {
+            case DestinationType.Local:
+                if (d.Path.Length == 0)
+                {
+                    return "Choose a folder.";
+                }
+                if (d.OfflineWhenIdle && d.DiskUniqueId.Length == 0)
+                {
+                    return "Click 'Detect' to identify the disk that should be kept offline.";
+                }
+                break;
+            case DestinationType.Nas:
+                // Only the leading "\\" of a UNC path is checked, as in "\\nas\backup"; the rest
+                // is left to the connection test.
+                if (!d.Path.StartsWith("\\\\"))
+                {
+                    return "Enter a UNC path like \\\\nas\\backup";
+                }
+                break;
+            case DestinationType.S3:
+                // ProtectedSecretKey is checked instead of the PasswordBox, so a secret stored
+                // earlier satisfies this check even when the box is blank.
+                if (d.Bucket.Length == 0 || d.AccessKey.Length == 0 || d.ProtectedSecretKey.Length == 0)
+                {
+                    return "Bucket, access key and secret key are required.";
+                }
+                break;
+            case DestinationType.Sftp:
+                if (d.Host.Length == 0 || d.Username.Length == 0)
+                {
+                    return "Host and username are required.";
+                }
+                break;
+        }
+        return null;
+    }
+
+    private async void Test_Click(object sender, RoutedEventArgs e)
+    {
+        // Builds into the DeepClone result rather than Destination, so a test with unsaved edits
+        // never changes the edited object.
+        var d = BuildFromUi(Core.Storage.JsonOptions.DeepClone(Destination));
+        var error = Validate(d);
+        if (error != null)
+        {
+            Ui.Warn(this, error);
+            return;
+        }
+        try
+        {
+            IsEnabled = false;
+            Cursor = System.Windows.Input.Cursors.Wait;
+            var message = await BackupDestination.Create(d).TestAsync(CancellationToken.None);
+            Ui.Info(this, message);
+        }
+        catch (Exception ex)
+        {
+            Ui.Error(this, "Test failed:\n" + ex.Message);
+        }
+        finally
+        {
+            IsEnabled = true;
+            Cursor = null;
+        }
+    }
+
+    private void Ok_Click(object sender, RoutedEventArgs e)
+    {
+        var d = BuildFromUi(Core.Storage.JsonOptions.DeepClone(Destination));
+        // The Pro check runs before validation, so a user without Pro is stopped at the licence
+        // prompt before seeing field errors.
+        if (EditionPolicy.IsProDestination(d.Type)
+            && !Ui.RequirePro(this, "Backing up to " + EditionPolicy.Describe(d.Type)))
+        {
+            return;
+        }
+        var error = Validate(d);
+        if (error != null)
+        {
+            Ui.Warn(this, error);
+            return;
+        }
+        // Runs BuildFromUi again on the real object now that every check has passed. Setting
+        // DialogResult closes the dialog and reports success to the caller.
+        BuildFromUi(Destination);
+        DialogResult = true;
+    }
+}
