@@ -34,8 +34,8 @@ internal static class ArchiveWriter
         // Any enum value not listed falls back to Optimal.
         var level = compression switch
         {
-            ArchiveCompression.Fastest => CompressionLevel.Fastest,
-            ArchiveCompression.SmallestSize => CompressionLevel.SmallestSize,
+            ArchiveCompression.Fast => CompressionLevel.Fastest,
+            ArchiveCompression.Maximum => CompressionLevel.SmallestSize,
             ArchiveCompression.None => CompressionLevel.NoCompression,
             _ => CompressionLevel.Optimal
         };

@@ -9,7 +9,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Fenrezo.VaultGuard.Core.Models;
-using Fenrezo.VaultGuard.Core.Paths;
 using Fenrezo.VaultGuard.Core.Storage;
 
 namespace Fenrezo.VaultGuard.Core.Licensing;

@@ -34,7 +34,7 @@ public class EmailSettings
     public int SmtpPort { get; set; } = 587;
     public bool UseSsl { get; set; } = true;
     public string Username { get; set; } = "";
-    /// <summary>DPAPI protected password (CurrentUser scope).</summary>
+    /// <summary>DPAPI protected password (LocalMachine scope).</summary>
     public string ProtectedPassword { get; set; } = "";
     public string From { get; set; } = "";
     public string To { get; set; } = "";

@@ -47,7 +47,7 @@ public static class SourceCollector
                         var cs = new CollectedSource { Definition = s, Prefix = prefix, OriginalPath = root };
                         string readRoot = vss?.MapPath(root) ?? root;
                         var items = await Task.Run(() => FileSystemCollector.Collect(
-                            readRoot, prefix, s.IncludeSubfolders, s.Exclusions, skipUnreadable: true, warn: log.Warn, ct), ct);
+                            readRoot, prefix, s.IncludeSubfolders, s.Exclusions, tracked: true, warn: log.Warn, ct), ct);
                         cs.Items.AddRange(items);
                         log.Info($"Source '{s.Name}': {cs.Items.Count:N0} files, {Util.Format.Bytes(cs.Items.Sum(x => x.Size))}.");
                         result.Add(cs);

@@ -40,13 +40,20 @@ public sealed class PipeServerWorker : BackgroundService
             NamedPipeServerStream? server = null;
             try
             {
-                // Pipe ACL: administrators and SYSTEM may connect.
-                var sec = new PipeSecurity();
-                sec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
-                sec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
-                server = NamedPipeServerStreamAcl.Create("Fenrezo.VaultGuard.Control", PipeDirection.InOut,
-                    NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte,
-                    PipeOptions.Asynchronous, 0, 0, sec);
+                if (OperatingSystem.IsWindows())
+                {
+                    // Pipe ACL: administrators and SYSTEM may connect.
+                    var sec = new PipeSecurity();
+                    sec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+                    sec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+                    server = NamedPipeServerStreamAcl.Create("Fenrezo.VaultGuard.Control", PipeDirection.InOut,
+                        NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte,
+                        PipeOptions.Asynchronous, 0, 0, sec);
+                }
+                // Pipe ACLs exist only on Windows; elsewhere the pipe is a Unix socket whose file
+                // rights guard it.
+                else server = new NamedPipeServerStream("Fenrezo.VaultGuard.Control", PipeDirection.InOut,
+                    NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
                 await server.WaitForConnectionAsync(stoppingToken);
                 var handoff = server;
