@@ -117,6 +117,8 @@ public class BackupRestoreTests
         job.Retention = new RetentionPolicy { KeepLastSets = 1, KeepDays = 0 };
         await RunAsync(job);
         var firstSet = Archives(job).Single();
+        // Archive names carry seconds; a set started in the same second would sort as a tie.
+        await Task.Delay(1100);
         var run = await RunAsync(job);
         Assert.Equal([run.ArchiveName], Archives(job).Select(Path.GetFileName));
         Assert.False(File.Exists(firstSet));
@@ -168,5 +170,28 @@ public class BackupRestoreTests
         var target = Path.Combine(TempDir(), "target");
         await Assert.ThrowsAsync<InvalidDataException>(() => RestoreEngine.RestoreAsync([archive], new RestoreOptions { TargetFolder = target, Password = Password }, null, default));
         Assert.False(File.Exists(Path.Combine(target, "..", "escaped.txt")));
+    }
+
+    [Fact]
+    public async Task RestoreFilterMatchesTheDocumentedGlobs()
+    {
+        var (docs, photos) = (TempDir(), TempDir());
+        Write(docs, "a.txt", "a");
+        Write(docs, "sub/b.docx", "b");
+        Write(photos, "c.DOCX", "c");
+        Write(photos, "d.txt", "d");
+        var job = FolderJob(docs, TempDir());
+        job.Sources.Add(new SourceDefinition { Type = SourceType.FileSystem, Name = "Photos", Path = photos });
+        await RunAsync(job);
+
+        async Task<string[]> Restore(string filter)
+        {
+            var target = TempDir();
+            await RestoreEngine.RestoreAsync(Archives(job), new RestoreOptions { TargetFolder = target, Password = Password, Filter = filter }, null, default);
+            return Directory.GetFiles(target, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(target, f).Replace('\\', '/')).Order().ToArray();
+        }
+        Assert.Equal(["Docs/sub/b.docx", "Photos/c.DOCX"], await Restore("*.docx"));
+        Assert.Equal(["Photos/c.DOCX", "Photos/d.txt"], await Restore("Photos/*"));
+        Assert.Equal(4, (await Restore("")).Length);
     }
 }

@@ -130,9 +130,9 @@ public static class RestoreEngine
                 {
                     ct.ThrowIfCancellationRequested();
                     var e = entries[i];
-                    // Filter is a case-insensitive substring match on the entry path; null or
-                    // empty restores everything.
-                    if (!string.IsNullOrEmpty(o.Filter) && !e.FullName.Contains(o.Filter!, StringComparison.OrdinalIgnoreCase)) continue;
+                    // Filter is a case-insensitive glob on the entry path, where * also spans
+                    // folders, so "*.docx" matches at any depth; null or empty restores everything.
+                    if (!string.IsNullOrEmpty(o.Filter) && !System.IO.Enumeration.FileSystemName.MatchesSimpleExpression(o.Filter, e.FullName, ignoreCase: true)) continue;
                     var dest = PathUtil.SafeCombine(o.TargetFolder, e.FullName);
                     // Without Overwrite, an existing file is kept unless this run wrote it.
                     if (o.Overwrite || !File.Exists(dest) || restored.Contains(e.FullName))

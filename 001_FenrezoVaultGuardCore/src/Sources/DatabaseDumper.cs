@@ -5,7 +5,8 @@
  * PostgreSQL and MongoDB are dumped by starting their command-line tools, which write their
  * results straight to files. Passwords come from SecretProtector and reach the tools through a
  * temporary option file or an environment variable, never as arguments. Each routine returns the
- * paths it created, and a failed database throws, ending the run.
+ * paths it created, and a failed database throws, which ends this source (SourceCollector logs
+ * it and goes on with the others), not the run.
  */
 using System.Data.Common;
 using System.Text;
