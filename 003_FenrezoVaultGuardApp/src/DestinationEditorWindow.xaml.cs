@@ -34,9 +34,9 @@ public partial class DestinationEditorWindow : Window
     /// </summary>
     private readonly Choice<DestinationType>[] Types = new[]
         {
-            new Choice<DestinationType>("Local folder / external USB disk", DestinationType.Local),
-            new Choice<DestinationType>("NAS / network share (SMB)", DestinationType.Nas),
-            new Choice<DestinationType>("Cloud: S3 compatible (Backblaze B2, Wasabi, AWS S3, Cloudflare R2, MinIO…)", DestinationType.S3),
+            new Choice<DestinationType>("Local folder / external USB disk", DestinationType.LocalFolder),
+            new Choice<DestinationType>("NAS / network share (SMB)", DestinationType.NetworkShare),
+            new Choice<DestinationType>("Cloud: S3 compatible (Backblaze B2, Wasabi, AWS S3, Cloudflare R2, MinIO…)", DestinationType.S3Compatible),
             new Choice<DestinationType>("SFTP server", DestinationType.Sftp)
         }.Select(c => c with { Label = c.Label + Ui.ProTag(EditionPolicy.IsProDestination(c.Value)) }).ToArray();
 
@@ -58,19 +58,19 @@ public partial class DestinationEditorWindow : Window
         // Path is shared by all four types and Username by NAS and SFTP, so each is loaded only
         // into the panel that matches d.Type. The other boxes start empty instead of showing, say,
         // an S3 prefix as a UNC path.
-        LocalPath.Text = d.Type == DestinationType.Local ? d.Path : "";
+        LocalPath.Text = d.Type == DestinationType.LocalFolder ? d.Path : "";
         VolumeLabel.Text = d.VolumeLabel;
         HardenAcl.IsChecked = d.HardenAcl;
         OfflineIdle.IsChecked = d.OfflineWhenIdle;
         DiskId.Text = d.DiskUniqueId;
 
-        SharePath.Text = d.Type == DestinationType.Nas ? d.Path : "";
-        ShareUser.Text = d.Type == DestinationType.Nas ? d.Username : "";
+        SharePath.Text = d.Type == DestinationType.NetworkShare ? d.Path : "";
+        ShareUser.Text = d.Type == DestinationType.NetworkShare ? d.Username : "";
 
         S3Endpoint.Text = d.Endpoint;
         S3Region.Text = d.Region;
         S3Bucket.Text = d.Bucket;
-        S3Prefix.Text = d.Type == DestinationType.S3 ? d.Path : "";
+        S3Prefix.Text = d.Type == DestinationType.S3Compatible ? d.Path : "";
         S3Key.Text = d.AccessKey;
         LockDays.Text = d.ObjectLockDays.ToString();
         // Index 0 is Compliance and index 1 is Governance, matching the order of the list assigned
@@ -88,7 +88,7 @@ public partial class DestinationEditorWindow : Window
         // This is set after the name and fields are filled, so the Type_Changed call it raises
         // sees the saved name and only replaces it if it is empty or a stock default.
         TypeCombo.SelectedItem = Types.First(t => t.Value == d.Type);
-        if (d.Type == DestinationType.S3)
+        if (d.Type == DestinationType.S3Compatible)
         {
             ProviderCombo.SelectedItem = !string.IsNullOrEmpty(d.Endpoint)
                 ? Providers.FirstOrDefault(p => p.Match.Length > 0 && d.Endpoint.Contains(p.Match, StringComparison.OrdinalIgnoreCase)) ?? Providers[^1]
@@ -107,9 +107,9 @@ public partial class DestinationEditorWindow : Window
     }
 
     /// <summary>
-    /// Falls back to Local when no type is selected.
+    /// Falls back to LocalFolder when no type is selected.
     /// </summary>
-    private DestinationType SelectedType => (TypeCombo.SelectedItem as Choice<DestinationType>)?.Value ?? DestinationType.Local;
+    private DestinationType SelectedType => (TypeCombo.SelectedItem as Choice<DestinationType>)?.Value ?? DestinationType.LocalFolder;
 
     private sealed record Provider(string Name, string Endpoint, string Region, string Hint, string Match)
     {
@@ -141,9 +141,9 @@ public partial class DestinationEditorWindow : Window
     private void Type_Changed(object sender, SelectionChangedEventArgs e)
     {
         var t = SelectedType;
-        LocalPanel.Visibility = t == DestinationType.Local ? Visibility.Visible : Visibility.Collapsed;
-        SharePanel.Visibility = t == DestinationType.Nas ? Visibility.Visible : Visibility.Collapsed;
-        S3Panel.Visibility = t == DestinationType.S3 ? Visibility.Visible : Visibility.Collapsed;
+        LocalPanel.Visibility = t == DestinationType.LocalFolder ? Visibility.Visible : Visibility.Collapsed;
+        SharePanel.Visibility = t == DestinationType.NetworkShare ? Visibility.Visible : Visibility.Collapsed;
+        S3Panel.Visibility = t == DestinationType.S3Compatible ? Visibility.Visible : Visibility.Collapsed;
         SftpPanel.Visibility = t == DestinationType.Sftp ? Visibility.Visible : Visibility.Collapsed;
 
         // The name is replaced only while it is empty or one of the stock names, so a name the
@@ -152,9 +152,9 @@ public partial class DestinationEditorWindow : Window
         {
             DestName.Text = t switch
             {
-                DestinationType.Local => "Backup disk",
-                DestinationType.Nas => "NAS",
-                DestinationType.S3 => "Cloud",
+                DestinationType.LocalFolder => "Backup disk",
+                DestinationType.NetworkShare => "NAS",
+                DestinationType.S3Compatible => "Cloud",
                 _ => "SFTP"
             };
         }
@@ -162,7 +162,7 @@ public partial class DestinationEditorWindow : Window
         // The first time S3 is chosen with no provider and an empty endpoint, Backblaze B2 is
         // selected; that selection raises Provider_Changed, which fills in its endpoint and
         // region.
-        if (t == DestinationType.S3 && ProviderCombo.SelectedItem == null && string.IsNullOrEmpty(S3Endpoint.Text))
+        if (t == DestinationType.S3Compatible && ProviderCombo.SelectedItem == null && string.IsNullOrEmpty(S3Endpoint.Text))
         {
             ProviderCombo.SelectedIndex = 0;
         }
@@ -278,14 +278,14 @@ public partial class DestinationEditorWindow : Window
         d.Enabled = DestEnabled.IsChecked == true;
         switch (d.Type)
         {
-            case DestinationType.Local:
+            case DestinationType.LocalFolder:
                 d.Path = LocalPath.Text.Trim();
                 d.VolumeLabel = VolumeLabel.Text.Trim();
                 d.HardenAcl = HardenAcl.IsChecked == true;
                 d.OfflineWhenIdle = OfflineIdle.IsChecked == true;
                 d.DiskUniqueId = DiskId.Text.Trim();
                 break;
-            case DestinationType.Nas:
+            case DestinationType.NetworkShare:
                 d.Path = SharePath.Text.Trim();
                 d.Username = ShareUser.Text.Trim();
                 if (SharePassword.Password.Length > 0)
@@ -293,7 +293,7 @@ public partial class DestinationEditorWindow : Window
                     d.ProtectedPassword = Fenrezo.VaultGuard.Core.Util.SecretProtector.Protect(SharePassword.Password);
                 }
                 break;
-            case DestinationType.S3:
+            case DestinationType.S3Compatible:
                 d.Endpoint = S3Endpoint.Text.Trim();
                 d.Region = S3Region.Text.Trim();
                 d.Bucket = S3Bucket.Text.Trim();
@@ -338,7 +338,7 @@ public partial class DestinationEditorWindow : Window
         }
         switch (d.Type)
         {
-            case DestinationType.Local:
+            case DestinationType.LocalFolder:
                 if (d.Path.Length == 0)
                 {
                     return "Choose a folder.";
@@ -348,7 +348,7 @@ public partial class DestinationEditorWindow : Window
                     return "Click 'Detect' to identify the disk that should be kept offline.";
                 }
                 break;
-            case DestinationType.Nas:
+            case DestinationType.NetworkShare:
                 // Only the leading "\\" of a UNC path is checked, as in "\\nas\backup"; the rest
                 // is left to the connection test.
                 if (!d.Path.StartsWith("\\\\"))
@@ -356,7 +356,7 @@ public partial class DestinationEditorWindow : Window
                     return "Enter a UNC path like \\\\nas\\backup";
                 }
                 break;
-            case DestinationType.S3:
+            case DestinationType.S3Compatible:
                 // ProtectedSecretKey is checked instead of the PasswordBox, so a secret stored
                 // earlier satisfies this check even when the box is blank.
                 if (d.Bucket.Length == 0 || d.AccessKey.Length == 0 || d.ProtectedSecretKey.Length == 0)

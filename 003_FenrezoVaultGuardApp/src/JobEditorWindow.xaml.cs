@@ -125,12 +125,12 @@ public partial class JobEditorWindow : Window
     #region Sources
 
     /// <summary>
-    /// Any type other than Command or Files gets the default name "Database". The list receives
+    /// Any type other than Command or FileSystem gets the default name "Database". The list receives
     /// window.Source, not the candidate object.
     /// </summary>
     private void AddSource(SourceType type)
     {
-        var candidate = new SourceDefinition { Type = type, Name = type == SourceType.Command ? "Command" : type == SourceType.Files ? "Files" : "Database" };
+        var candidate = new SourceDefinition { Type = type, Name = type == SourceType.Command ? "Command" : type == SourceType.FileSystem ? "Files" : "Database" };
         var window = new SourceEditorWindow(candidate) { Owner = this };
         if (window.ShowDialog() == true)
         {
@@ -138,7 +138,7 @@ public partial class JobEditorWindow : Window
         }
     }
 
-    private void AddFolder_Click(object sender, RoutedEventArgs e) => AddSource(SourceType.Files);
+    private void AddFolder_Click(object sender, RoutedEventArgs e) => AddSource(SourceType.FileSystem);
 
     /// <summary>
     /// Opens the editor only when Ui.RequirePro returns true.
@@ -147,7 +147,7 @@ public partial class JobEditorWindow : Window
     {
         if (Ui.RequirePro(this, "Database backup (SQL Server, MySQL/MariaDB, PostgreSQL, MongoDB)"))
         {
-            AddSource(SourceType.Database);
+            AddSource(SourceType.SqlServer);
         }
     }
 
