@@ -16,6 +16,8 @@ namespace VaultGuard.Tests;
 public sealed class ServiceTests : IDisposable
 {
     private Process? _service;
+    /// <summary>The machine's own configuration, put back after the test.</summary>
+    private readonly string? _savedConfig = AtomicFile.ReadAllText(AppPaths.ConfigFile);
 
     private async Task StartServiceAsync(AppConfig config)
     {
@@ -31,6 +33,8 @@ public sealed class ServiceTests : IDisposable
     {
         if (_service is { HasExited: false }) _service.Kill();
         _service?.WaitForExit();
+        if (_savedConfig is null) File.Delete(AppPaths.ConfigFile);
+        else AtomicFile.WriteAllText(AppPaths.ConfigFile, _savedConfig);
     }
 
     private static async Task Until(Func<Task<bool>> condition, string what, int seconds = 40)
