@@ -4,6 +4,7 @@
  * incremental, archive names and chains, retention, damaged archives, unsafe entries).
  */
 using System.IO.Compression;
+using System.Reflection;
 using Fenrezo.VaultGuard.Core.Crypto;
 using Fenrezo.VaultGuard.Core.Destinations;
 using Fenrezo.VaultGuard.Core.Engine;
@@ -33,6 +34,14 @@ public class BackupRestoreTests
         return (job, first, second);
     }
 
+    /// <summary>The restore points at the job's destination <paramref name="index"/>, newest first.</summary>
+    private static async Task<(BackupDestination Dest, List<RestorePoint> Points)> PointsAsync(BackupJob job, int index = 0)
+    {
+        var dest = BackupDestination.Create(job.Destinations[index]);
+        await dest.OpenAsync(default);
+        return (dest, RestoreEngine.BuildRestorePoints(await dest.ListAsync(job.GetStorageFolder(), default)));
+    }
+
     [Fact]
     public async Task FullThenIncrementalStoresOnlyChangesWithStateAndHistory()
     {
@@ -58,12 +67,10 @@ public class BackupRestoreTests
     public async Task ChainRestoresVerifiesAndReportsWrongPasswordAndDamage()
     {
         var (job, _, _) = await TwoRunsAsync();
-        var dest = BackupDestination.Create(job.Destinations[0]);
-        await dest.OpenAsync(default);
-        var folder = job.GetStorageFolder();
-        var point = RestoreEngine.BuildRestorePoints(await dest.ListAsync(folder, default))[0];
+        var (dest, points) = await PointsAsync(job);
+        var point = points[0];
         Assert.True(point.Complete);
-        var files = await RestoreEngine.DownloadChainAsync(dest, folder, point, TempDir(), null, default);
+        var files = await RestoreEngine.DownloadChainAsync(dest, job.GetStorageFolder(), point, TempDir(), null, default);
 
         var target = TempDir();
         var result = await RestoreEngine.RestoreAsync(files, new RestoreOptions { TargetFolder = target, Password = Password }, null, default);
@@ -105,6 +112,54 @@ public class BackupRestoreTests
         Assert.Equal("Incremental", (await RunAsync(job)).BackupType);
         job.Mode = BackupMode.Full;
         Assert.Equal("Full", (await RunAsync(job)).BackupType);
+    }
+
+    [Fact]
+    public async Task AFileAFullRunCannotReadIsStoredByTheNextIncremental()
+    {
+        var src = TempDir();
+        Write(src, "a.txt", "a");
+        Write(src, "held.txt", "held open");
+        var job = FolderJob(src, TempDir());
+        await RunAsync(job);
+        job.Mode = BackupMode.Full;
+        using (new FileStream(Path.Combine(src, "held.txt"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Equal(1, (await RunAsync(job)).FilesSkipped);
+        job.Mode = BackupMode.Incremental;
+        Assert.Equal(1, (await RunAsync(job)).FilesIncluded);
+
+        var (dest, points) = await PointsAsync(job);
+        var files = await RestoreEngine.DownloadChainAsync(dest, job.GetStorageFolder(), points[0], TempDir(), null, default);
+        var target = TempDir();
+        await RestoreEngine.RestoreAsync(files, new RestoreOptions { TargetFolder = target, Password = Password }, null, default);
+        Assert.Equal("held open", File.ReadAllText(Path.Combine(target, "Docs/held.txt")));
+    }
+
+    [Fact]
+    public async Task ARunStoppedAfterOneDestinationLeavesItsRestorePointsComplete()
+    {
+        var src = TempDir();
+        Write(src, "a.txt", "a");
+        var job = FolderJob(src, TempDir());
+        job.Destinations.Add(new DestinationDefinition { Type = DestinationType.LocalFolder, Name = "Second disk", Path = TempDir(), HardenAcl = false });
+        // Two destinations are Pro, so the run behind the edition gate is called directly.
+        var execute = typeof(BackupEngine).GetMethod("ExecuteAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        async Task<RunRecord> Run(IProgress<JobProgress>? progress, CancellationToken ct)
+        {
+            var run = new RunRecord { RunId = Guid.NewGuid().ToString("N"), JobId = job.Id, JobName = job.Name, StartUtc = DateTime.UtcNow, Trigger = "Manual" };
+            await (Task)execute.Invoke(new BackupEngine(Config(job)), [job, run, new RunLog(run), new ProgressReporter(job, run, progress), ct])!;
+            return run;
+        }
+        await Run(null, default);
+        using var cts = new CancellationTokenSource();
+        var progress = new ActionProgress<JobProgress>(p => { if (p.Phase == "Uploading to Second disk") cts.Cancel(); });
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Run(progress, cts.Token));
+
+        // The second disk is behind, so the next run starts a new set on both.
+        Assert.Equal("Full", (await Run(null, default)).BackupType);
+        var (_, points) = await PointsAsync(job);
+        Assert.Equal(3, points.Count);
+        Assert.All(points, p => Assert.True(p.Complete));
     }
 
     [Fact]

@@ -3,8 +3,9 @@
  * each run whether a backup must be full or may be incremental. A run passes the edition gate,
  * runs the pre-command, opens the destinations, collects the sources into a staging folder, checks
  * the changes for ransomware, writes one encrypted archive (only the changed files on an
- * incremental), uploads it to every opened destination and applies retention there. It then
- * records state and history, runs the post-command and sends the e-mail report.
+ * incremental), uploads it to every opened destination, records the chain position as soon as
+ * one has stored it, and applies retention there. It then records the outcome and history, runs
+ * the post-command and sends the e-mail report.
  */
 using Fenrezo.VaultGuard.Core.Destinations;
 using Fenrezo.VaultGuard.Core.Licensing;
@@ -199,7 +200,10 @@ public sealed class BackupEngine
             report.Phase("Creating archive");
             log.Info($"{run.BackupType} backup: {toPack.Count:N0} of {items.Count:N0} item(s) into {run.ArchiveName}.");
             var password = SecretProtector.Unprotect(job.ProtectedPassword);
-            await Task.Run(() => ArchiveWriter.Write(archive, password, job.Compression, toPack, manifest, prev, run, log, report, ct), ct);
+            // A full run passes no previous inventory: a file it cannot read is then left out of
+            // the manifest, so the next incremental packs it, instead of the old set's stamp
+            // standing for a version that no archive of this set holds.
+            await Task.Run(() => ArchiveWriter.Write(archive, password, job.Compression, toPack, manifest, full ? null : prev, run, log, report, ct), ct);
             run.ArchiveBytes = new FileInfo(archive).Length;
 
             var folder = job.GetStorageFolder();
@@ -212,7 +216,18 @@ public sealed class BackupEngine
                 try
                 {
                     await dest.UploadAsync(archive, folder, run.ArchiveName, new ActionProgress<double>(p => report.Update(p * 100, run.ArchiveName)), ct);
-                    stored[dest.Definition.Id] = new DestinationSyncState { ChainId = chainId, Sequence = sequence, LastSuccessUtc = DateTime.UtcNow };
+                    var sync = stored[dest.Definition.Id] = new DestinationSyncState { ChainId = chainId, Sequence = sequence, LastSuccessUtc = DateTime.UtcNow };
+                    // Recorded at once, so a run stopped before the other destinations still
+                    // shows which ones are behind, and DecideFull starts a new set for them.
+                    StateStore.Update(job.Id, s =>
+                    {
+                        s.DestinationSync[dest.Definition.Id] = sync;
+                        if (stored.Count > 1) return;
+                        s.CurrentChainId = chainId;
+                        s.CurrentSequence = sequence;
+                        s.RunsSinceFull = full ? 0 : s.RunsSinceFull + 1;
+                    });
+                    if (stored.Count == 1) StateStore.SaveInventory(job.Id, manifest.AllFiles);
                     result.Status = "OK";
                     log.Info($"[{dest.Name}] Stored {run.ArchiveName} ({Format.Bytes(run.ArchiveBytes)}).");
                 }
@@ -232,18 +247,6 @@ public sealed class BackupEngine
                 }
             }
 
-            if (stored.Count > 0)
-            {
-                StateStore.Update(job.Id, s =>
-                {
-                    foreach (var (id, sync) in stored) s.DestinationSync[id] = sync;
-                    s.CurrentChainId = chainId;
-                    s.CurrentSequence = sequence;
-                    s.RunsSinceFull = full ? 0 : s.RunsSinceFull + 1;
-                });
-                StateStore.SaveInventory(job.Id, manifest.AllFiles);
-            }
-
             var missed = run.Destinations.Count(d => d.Status != "OK");
             run.Status = suspicious ? RunStatus.Suspicious
                 : stored.Count == 0 ? RunStatus.Failed
@@ -251,7 +254,7 @@ public sealed class BackupEngine
                 : log.Warnings + log.Errors > 0 ? RunStatus.Warning : RunStatus.Success;
             run.Message = run.Status switch
             {
-                RunStatus.Suspicious => "Possible ransomware activity; the backup was stored" + (state.RetentionFrozen ? " and retention is frozen." : "."),
+                RunStatus.Suspicious => "Possible ransomware activity; the backup " + (stored.Count > 0 ? "was stored" : "could not be stored") + (state.RetentionFrozen ? " and retention is frozen." : "."),
                 RunStatus.Failed => "The archive could not be stored on any destination.",
                 RunStatus.PartiallySucceeded => $"Stored on {stored.Count} of {run.Destinations.Count} destinations.",
                 RunStatus.Warning => $"Stored, with {log.Warnings} warning(s) and {log.Errors} error(s).",
