@@ -207,7 +207,7 @@ public sealed class BackupEngine
             run.ArchiveBytes = new FileInfo(archive).Length;
 
             var folder = job.GetStorageFolder();
-            var stored = new Dictionary<Guid, DestinationSyncState>();
+            var stored = 0;
             foreach (var dest in opened)
             {
                 report.Phase("Uploading to " + dest.Name);
@@ -216,18 +216,18 @@ public sealed class BackupEngine
                 try
                 {
                     await dest.UploadAsync(archive, folder, run.ArchiveName, new ActionProgress<double>(p => report.Update(p * 100, run.ArchiveName)), ct);
-                    var sync = stored[dest.Definition.Id] = new DestinationSyncState { ChainId = chainId, Sequence = sequence, LastSuccessUtc = DateTime.UtcNow };
+                    var first = ++stored == 1;
                     // Recorded at once, so a run stopped before the other destinations still
                     // shows which ones are behind, and DecideFull starts a new set for them.
                     StateStore.Update(job.Id, s =>
                     {
-                        s.DestinationSync[dest.Definition.Id] = sync;
-                        if (stored.Count > 1) return;
+                        s.DestinationSync[dest.Definition.Id] = new DestinationSyncState { ChainId = chainId, Sequence = sequence, LastSuccessUtc = DateTime.UtcNow };
+                        if (!first) return;
                         s.CurrentChainId = chainId;
                         s.CurrentSequence = sequence;
                         s.RunsSinceFull = full ? 0 : s.RunsSinceFull + 1;
                     });
-                    if (stored.Count == 1) StateStore.SaveInventory(job.Id, manifest.AllFiles);
+                    if (first) StateStore.SaveInventory(job.Id, manifest.AllFiles);
                     result.Status = "OK";
                     log.Info($"[{dest.Name}] Stored {run.ArchiveName} ({Format.Bytes(run.ArchiveBytes)}).");
                 }
@@ -249,14 +249,14 @@ public sealed class BackupEngine
 
             var missed = run.Destinations.Count(d => d.Status != "OK");
             run.Status = suspicious ? RunStatus.Suspicious
-                : stored.Count == 0 ? RunStatus.Failed
+                : stored == 0 ? RunStatus.Failed
                 : missed > 0 ? RunStatus.PartiallySucceeded
                 : log.Warnings + log.Errors > 0 ? RunStatus.Warning : RunStatus.Success;
             run.Message = run.Status switch
             {
-                RunStatus.Suspicious => "Possible ransomware activity; the backup " + (stored.Count > 0 ? "was stored" : "could not be stored") + (state.RetentionFrozen ? " and retention is frozen." : "."),
+                RunStatus.Suspicious => "Possible ransomware activity; the backup " + (stored > 0 ? "was stored" : "could not be stored") + (state.RetentionFrozen ? " and retention is frozen." : "."),
                 RunStatus.Failed => "The archive could not be stored on any destination.",
-                RunStatus.PartiallySucceeded => $"Stored on {stored.Count} of {run.Destinations.Count} destinations.",
+                RunStatus.PartiallySucceeded => $"Stored on {stored} of {run.Destinations.Count} destinations.",
                 RunStatus.Warning => $"Stored, with {log.Warnings} warning(s) and {log.Errors} error(s).",
                 _ => $"{run.BackupType} backup stored: {run.FilesIncluded:N0} file(s), {Format.Bytes(run.ArchiveBytes)}.",
             };
