@@ -1,8 +1,8 @@
 /*
  * Resolves a local folder or a removable disk for a run. With OfflineWhenIdle and a disk id set,
- * opening first brings the disk online and waits for its volume. Closing takes the disk offline
- * again only if this instance brought it online. The base path comes either from the drive
- * carrying the configured volume label or directly from the configured path.
+ * opening first brings the disk online and waits for its volume. Closing, or an open that fails,
+ * takes the disk offline again only if this instance brought it online. The base path comes
+ * either from the drive carrying the configured volume label or directly from the configured path.
  */
 using System.IO;
 using Fenrezo.VaultGuard.Core.Models;
@@ -27,23 +27,29 @@ public sealed class LocalDiskDestination : FileSystemDestinationBase
 
     protected override async Task OpenCoreAsync(CancellationToken ct)
     {
-        // An offline disk has no mounted volume, so bring it online by its unique id first.
-        if (Definition.OfflineWhenIdle && !string.IsNullOrWhiteSpace(Definition.DiskUniqueId))
+        try
         {
-            await DiskHelper.SetOfflineAsync(Definition.DiskUniqueId, offline: false, ct);
-            _broughtOnline = true;
-            Log?.Invoke("Backup disk brought online.");
+            // An offline disk has no mounted volume, so bring it online by its unique id first.
+            if (Definition.OfflineWhenIdle && !string.IsNullOrWhiteSpace(Definition.DiskUniqueId))
+            {
+                await DiskHelper.SetOfflineAsync(Definition.DiskUniqueId, offline: false, ct);
+                _broughtOnline = true;
+                Log?.Invoke("Backup disk brought online.");
 
-            // Give Windows a moment to mount and to resolve the volume label.
-            for (int i = 0; i < 30 && TryResolve() is null; i++)
-                await Task.Delay(1000, ct);
+                // Give Windows a moment to mount and to resolve the volume label.
+                for (int i = 0; i < 30 && TryResolve() is null; i++)
+                    await Task.Delay(1000, ct);
+            }
+
+            BasePath = TryResolve()
+                       ?? throw new DestinationUnavailableException(string.IsNullOrEmpty(Definition.VolumeLabel)
+                            ? $"Drive for '{Definition.Path}' is not connected."
+                            : $"Disk with label '{Definition.VolumeLabel}' is not connected.");
+            PrepareBase(Definition.HardenAcl);
         }
-
-        BasePath = TryResolve()
-                   ?? throw new DestinationUnavailableException(string.IsNullOrEmpty(Definition.VolumeLabel)
-                        ? $"Drive for '{Definition.Path}' is not connected."
-                        : $"Disk with label '{Definition.VolumeLabel}' is not connected.");
-        PrepareBase(Definition.HardenAcl);
+        // A failed open never reaches CloseCoreAsync through DisposeAsync, so a disk this open
+        // brought online is taken offline again here.
+        catch { await CloseCoreAsync(); throw; }
     }
 
     /// <summary>

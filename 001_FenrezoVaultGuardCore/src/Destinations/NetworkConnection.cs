@@ -25,11 +25,10 @@ internal static class NetworkConnection
 
     public static int Connect(string remote, string user, string? password)
     {
-        const int ERROR_ALREADY_ASSIGNED = 85;
         var r = WNetAddConnection2(new NetResource { RemoteName = remote }, password, user, 0);
-        // Mapping the already-assigned result to 0 makes callers treat it as their own connection,
-        // which they later cancel.
-        return r == ERROR_ALREADY_ASSIGNED ? 0 : r;
+        // The already-assigned result (85) is returned as it is, so callers do not take a
+        // connection made by someone else for their own and cancel it.
+        return r;
     }
 
     /// <summary>

@@ -1,7 +1,7 @@
 /*
  * Opens a UNC share for a run, optionally with stored credentials. It requires the server\share
  * root to be reachable and then uses the full configured path as the base. Only a connection this
- * instance created is cancelled on close.
+ * instance created is cancelled on close, or when the open fails after making it.
  */
 using System.ComponentModel;
 using System.IO;
@@ -29,17 +29,24 @@ public sealed class NetworkShareDestination : FileSystemDestinationBase
         if (!string.IsNullOrWhiteSpace(Definition.Username))
         {
             var rc = NetworkConnection.Connect(connectRoot, Definition.Username!, SecretProtector.Unprotect(Definition.ProtectedPassword));
-            // Only a connection made here is remembered. On 1219 the existing session is reused
-            // and left open after the run.
+            // Only a connection made here is remembered. On 1219 or 85 the existing session is
+            // reused and left open after the run.
             if (rc == 0) _connected = connectRoot;
             else if (rc == 1219) Log?.Invoke("A connection to this server with different credentials already exists; reusing it.");
+            else if (rc == 85) Log?.Invoke("A connection to this share already exists; reusing it.");
             else throw new IOException($"Cannot connect to {connectRoot}: {new Win32Exception(rc).Message} (error {rc})");
         }
 
-        if (!Directory.Exists(connectRoot)) throw new IOException($"Network share {connectRoot} is not reachable.");
-        BasePath = path;
-        // Shares are never ACL-hardened; the base folder is only created if missing.
-        PrepareBase(false);
+        try
+        {
+            if (!Directory.Exists(connectRoot)) throw new IOException($"Network share {connectRoot} is not reachable.");
+            BasePath = path;
+            // Shares are never ACL-hardened; the base folder is only created if missing.
+            PrepareBase(false);
+        }
+        // A failed open never reaches CloseCoreAsync through DisposeAsync, so a connection made
+        // here is cancelled here.
+        catch { CloseCoreAsync(); throw; }
         return Task.CompletedTask;
     }
 

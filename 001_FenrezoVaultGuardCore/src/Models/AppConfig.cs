@@ -89,7 +89,7 @@ public class BackupJob
     [JsonIgnore]
     public string SourcesSummary => Sources.Count == 0 ? "(none)" : string.Join(", ", Sources.Select(s => s.Name));
     [JsonIgnore]
-    public string DestinationsSummary => Destinations.Count == 0 ? "(none)" : string.Join(", ", Destinations.Where(d => d.Enabled).Select(d => d.Name));
+    public string DestinationsSummary => Destinations.Count(d => d.Enabled) == 0 ? "(none)" : string.Join(", ", Destinations.Where(d => d.Enabled).Select(d => d.Name));
     [JsonIgnore]
     public string SchedulesSummary => Schedules.Count(s => s.Enabled) == 0 ? "Manual only" : string.Join("; ", Schedules.Where(s => s.Enabled).Select(s => s.Summary));
 }

@@ -60,7 +60,8 @@ public static class DatabaseDumper
     /// Shared by dumping and TestAsync. A non-zero port is appended after a comma, so server db1
     /// with port 1433 becomes "db1,1433"; with integrated security the user name and password are
     /// left empty. The connection starts in master, so listing databases and running BACKUP do not
-    /// depend on any user database.
+    /// depend on any user database. The server's certificate is validated, so the server needs a
+    /// certificate this machine trusts.
     /// </summary>
     public static SqlConnectionStringBuilder SqlConnectionString(SourceDefinition s) => new()
     {
@@ -69,7 +70,7 @@ public static class DatabaseDumper
         IntegratedSecurity = s.IntegratedSecurity,
         UserID = s.IntegratedSecurity ? "" : s.Username,
         Password = s.IntegratedSecurity ? "" : SecretProtector.Unprotect(s.ProtectedPassword),
-        TrustServerCertificate = true,
+        TrustServerCertificate = false,
         ConnectTimeout = 30,
         ApplicationName = "Fenrezo VaultGuard"
     };

@@ -98,11 +98,11 @@ public sealed class VssSnapshotSet : IDisposable
             using var mos = new ManagementObjectSearcher("\\\\.\\root\\cimv2", "SELECT * FROM Win32_ShadowCopy WHERE ID='" + WqlEscape(id) + "'");
             foreach (ManagementObject so in mos.Get())
                 using (so) so.Delete();
+            // The pending entry is removed only after the query and delete succeeded, so a shadow
+            // copy that could not be deleted stays on record for CleanupStale.
+            RemovePending(id);
         }
         catch { }
-        // The pending entry is removed even when the query or delete failed, because those errors
-        // are swallowed above.
-        RemovePending(id);
     }
 
     /// <summary>
