@@ -1,8 +1,8 @@
 /*
  * Loads a BackupJob into the form controls and into three observable working lists for its
  * sources, destinations and schedules. Each child editor dialog gets either a fresh definition or
- * a deep clone, so a cancelled dialog leaves the lists untouched. Save checks the input, may store
- * a new protected password, and checks the edition policy against a temporary job built from the
+ * a deep clone, so a cancelled dialog leaves the lists untouched. Save checks the input, may
+ * protect a new password, and checks the edition policy against a temporary job built from the
  * working lists. Only then does it copy every field and list back onto the same Job instance and
  * set DialogResult, so the caller reads its result from Job itself.
  */
@@ -328,6 +328,9 @@ public partial class JobEditorWindow : Window
 
         var pw1 = Password1.Password;
         var pw2 = Password2.Password;
+        // A new password is kept here and written to Job with the other fields, so a prompt
+        // declined below leaves Job untouched.
+        var protectedPassword = Job.ProtectedPassword;
         // This block runs when either password box has text or when no password is stored yet.
         // Example: an existing job with a password and both boxes empty skips the block, so the
         // old password stays.
@@ -352,7 +355,7 @@ public partial class JobEditorWindow : Window
             }
             // Only the output of SecretProtector.Protect is stored on the job, never the typed
             // text.
-            Job.ProtectedPassword = SecretProtector.Protect(pw1);
+            protectedPassword = SecretProtector.Protect(pw1);
         }
 
         if (_schedules.Count == 0 && !Ui.Confirm(this,
@@ -384,6 +387,7 @@ public partial class JobEditorWindow : Window
 
         // apply fields
         Job.Name = name;
+        Job.ProtectedPassword = protectedPassword;
         Job.Description = JobDescription.Text.Trim();
         Job.Enabled = JobEnabled.IsChecked == true;
         // Falls back to Incremental if no mode is selected. The compression line below falls back
@@ -416,8 +420,7 @@ public partial class JobEditorWindow : Window
         Job.PostCommand = PostCommand.Text.Trim();
 
         // Setting DialogResult closes the dialog and makes ShowDialog return true. The Cancel
-        // button (IsCancel) closes without it, but a password accepted earlier in this method may
-        // already have been written to Job.
+        // button (IsCancel) closes without it and leaves Job as it was.
         DialogResult = true;
     }
 

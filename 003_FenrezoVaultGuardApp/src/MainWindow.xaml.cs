@@ -600,7 +600,11 @@ public partial class MainWindow : Window
             // downloaded into the temporary folder.
             await using var dest = BackupDestination.Create(def);
             await dest.OpenAsync(ct);
-            var files = await RestoreEngine.DownloadChainAsync(dest, job.GetStorageFolder(), point, temp, RestoreLogLine, ct);
+            // The caller only learns of the folder on success, so a cancelled or failed download
+            // deletes its partial files here.
+            List<string> files;
+            try { files = await RestoreEngine.DownloadChainAsync(dest, job.GetStorageFolder(), point, temp, RestoreLogLine, ct); }
+            catch { try { Directory.Delete(temp, true); } catch { /* ignore */ } throw; }
             return (files, password, temp);
         }
 
