@@ -1,5 +1,5 @@
 /*
- * Write-only stream that turns plaintext into the .archive format: a header followed by fixed-size
+ * Write-only stream that turns plaintext into the .xvb format: a header followed by fixed-size
  * AES-256-GCM chunks, the last one flagged "final" (possibly empty). Also holds the format shared
  * with DecryptingStream (header layout, key derivation, sealing and opening of single chunks).
  *
@@ -129,7 +129,7 @@ public sealed class EncryptingStream : Stream
     }
 }
 
-/// <summary>Constants and key derivation of the .archive format, shared by both streams.</summary>
+/// <summary>Constants and key derivation of the .xvb format, shared by both streams.</summary>
 internal static class ArchiveFormat
 {
     public static ReadOnlySpan<byte> Magic => "FVGA"u8;

@@ -12,13 +12,13 @@ public static class DiskHelper
     /// <summary>
     /// Makes a PowerShell single-quoted literal by doubling inner quotes: a'b becomes 'a''b'.
     /// </summary>
-    private static string Q(string s) => "'" + s.Replace("'", "''") + "'";
+    private static string PowerShellQuote(string s) => "'" + s.Replace("'", "''") + "'";
 
     public static async Task SetOfflineAsync(string uniqueId, bool offline, CancellationToken ct)
     {
         // Bringing a disk online also clears its read-only flag, so the volume can be written.
         var r = await ProcessRunner.RunPowerShellAsync(
-            $"$ErrorActionPreference='Stop'\n$d = Get-Disk -UniqueId {Q(uniqueId)}\n" +
+            $"$ErrorActionPreference='Stop'\n$d = Get-Disk -UniqueId {PowerShellQuote(uniqueId)}\n" +
             "if ($d.IsBoot -or $d.IsSystem) { throw 'Refusing to change the system/boot disk.' }\n" +
             $"if ({(offline ? "$true" : "$false")}) {{ Set-Disk -InputObject $d -IsOffline $true }} else {{ Set-Disk -InputObject $d -IsOffline $false; Set-Disk -InputObject $d -IsReadOnly $false }}", ct);
         if (r.ExitCode != 0)

@@ -54,7 +54,7 @@ public abstract class FileSystemDestinationBase : BackupDestination
         var final = Path.Combine(dir, fileName);
         var partial = final + ".partial";
         // Each read and write moves at most 4 MiB.
-        const int buffer = 4 * 1024 * 1024;
+        const int bufferSize = 4 * 1024 * 1024;
 
         var total = new FileInfo(localFile).Length;
         await using var src = new FileStream(localFile, FileMode.Open, FileAccess.Read, FileShare.Read, 1048576, FileOptions.SequentialScan | FileOptions.Asynchronous);
@@ -62,12 +62,12 @@ public abstract class FileSystemDestinationBase : BackupDestination
         // cache. The inner block closes the .partial handle before File.Move runs below.
         await using (var dst = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 1048576, FileOptions.WriteThrough | FileOptions.Asynchronous))
         {
-            var buf = new byte[buffer];
+            var buffer = new byte[bufferSize];
             long done = 0;
             int read;
-            while ((read = await src.ReadAsync(buf, ct)) > 0)
+            while ((read = await src.ReadAsync(buffer, ct)) > 0)
             {
-                await dst.WriteAsync(buf.AsMemory(0, read), ct);
+                await dst.WriteAsync(buffer.AsMemory(0, read), ct);
                 done += read;
                 // A zero-length source reports 1 directly, which avoids dividing by zero.
                 // Otherwise, for example, 2 MiB done of 8 MiB reports 0.25.
@@ -103,7 +103,7 @@ public abstract class FileSystemDestinationBase : BackupDestination
         // _vaultguard_test. Directory.Exists returns false for a null path, so this returns an
         // empty list before opening.
         IReadOnlyList<string> result = Directory.Exists(BasePath)
-            ? Directory.GetDirectories(BasePath!).Select(Path.GetFileName).Where(n => n != null && !n.StartsWith("_vaultguard")).Cast<string>().ToList()
+            ? Directory.GetDirectories(BasePath).Select(Path.GetFileName).Where(n => n != null && !n.StartsWith("_vaultguard")).Cast<string>().ToList()
             : Array.Empty<string>();
         return Task.FromResult(result);
     }

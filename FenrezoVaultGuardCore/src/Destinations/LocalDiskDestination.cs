@@ -4,7 +4,6 @@
  * takes the disk offline again only if this instance brought it online. The base path comes
  * either from the drive carrying the configured volume label or directly from the configured path.
  */
-using System.IO;
 using Fenrezo.VaultGuard.Core.Models;
 using Fenrezo.VaultGuard.Core.Util;
 

@@ -25,10 +25,9 @@ internal static class NetworkConnection
 
     public static int Connect(string remote, string user, string? password)
     {
-        var r = WNetAddConnection2(new NetResource { RemoteName = remote }, password, user, 0);
         // The already-assigned result (85) is returned as it is, so callers do not take a
         // connection made by someone else for their own and cancel it.
-        return r;
+        return WNetAddConnection2(new NetResource { RemoteName = remote }, password, user, 0);
     }
 
     /// <summary>

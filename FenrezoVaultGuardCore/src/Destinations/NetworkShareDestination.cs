@@ -4,7 +4,6 @@
  * instance created is cancelled on close, or when the open fails after making it.
  */
 using System.ComponentModel;
-using System.IO;
 using Fenrezo.VaultGuard.Core.Models;
 using Fenrezo.VaultGuard.Core.Util;
 
@@ -14,7 +13,7 @@ public sealed class NetworkShareDestination : FileSystemDestinationBase
 {
     public NetworkShareDestination(DestinationDefinition d) : base(d) { }
 
-    private string? _connected;
+    private string? _connectedRoot;
 
     protected override Task OpenCoreAsync(CancellationToken ct)
     {
@@ -28,10 +27,10 @@ public sealed class NetworkShareDestination : FileSystemDestinationBase
 
         if (!string.IsNullOrWhiteSpace(Definition.Username))
         {
-            var rc = NetworkConnection.Connect(connectRoot, Definition.Username!, SecretProtector.Unprotect(Definition.ProtectedPassword));
+            var rc = NetworkConnection.Connect(connectRoot, Definition.Username, SecretProtector.Unprotect(Definition.ProtectedPassword));
             // Only a connection made here is remembered. On 1219 or 85 the existing session is
             // reused and left open after the run.
-            if (rc == 0) _connected = connectRoot;
+            if (rc == 0) _connectedRoot = connectRoot;
             else if (rc == 1219) Log?.Invoke("A connection to this server with different credentials already exists; reusing it.");
             else if (rc == 85) Log?.Invoke("A connection to this share already exists; reusing it.");
             else throw new IOException($"Cannot connect to {connectRoot}: {new Win32Exception(rc).Message} (error {rc})");
@@ -52,8 +51,8 @@ public sealed class NetworkShareDestination : FileSystemDestinationBase
 
     protected override Task CloseCoreAsync()
     {
-        if (_connected != null) NetworkConnection.Disconnect(_connected);
-        _connected = null;
+        if (_connectedRoot != null) NetworkConnection.Disconnect(_connectedRoot);
+        _connectedRoot = null;
         return Task.CompletedTask;
     }
 }

@@ -35,7 +35,7 @@ public sealed class S3Destination : BackupDestination
             var ep = Definition.Endpoint.Trim();
             if (!ep.StartsWith("http", StringComparison.OrdinalIgnoreCase)) ep = "https://" + ep;
             cfg.ServiceURL = ep;
-            if (!string.IsNullOrWhiteSpace(Definition.Region)) cfg.AuthenticationRegion = Definition.Region!.Trim();
+            if (!string.IsNullOrWhiteSpace(Definition.Region)) cfg.AuthenticationRegion = Definition.Region.Trim();
         }
         else
         {
@@ -136,8 +136,8 @@ public sealed class S3Destination : BackupDestination
     public override async Task<IReadOnlyList<string>> ListFoldersAsync(CancellationToken ct)
     {
         var prefix = Key("", "");
-        var l = new ListObjectsV2Request { BucketName = Definition.Bucket, Prefix = prefix, Delimiter = "/" };
-        var resp = await Client.ListObjectsV2Async(l, ct);
+        var req = new ListObjectsV2Request { BucketName = Definition.Bucket, Prefix = prefix, Delimiter = "/" };
+        var resp = await Client.ListObjectsV2Async(req, ct);
         // With the '/' delimiter, CommonPrefixes holds one entry per direct subfolder. For
         // example, backups/srv1/ becomes srv1, and internal _vaultguard folders are dropped.
         return (resp.CommonPrefixes ?? new List<string>()).Select(p => p.Substring(prefix.Length).TrimEnd('/')).Where(n => n.Length > 0 && !n.StartsWith("_vaultguard")).ToList();
