@@ -24,7 +24,7 @@ internal static class ArchiveWriter
       ".mp3", ".mp4", ".m4a", ".mkv", ".avi", ".mov", ".wmv", ".docx", ".xlsx", ".pptx", ".pdf", ".xvb",
       ".cab", ".msi", ".iso", ".vhdx", ".dump", ".archive" };
 
-    /// <summary>Builds the encrypted .archive from the collected items.</summary>
+    /// <summary>Builds the encrypted .xvb archive from the collected items.</summary>
     /// <remarks>Each entry's time is the item's recorded LastWriteUtc; it is not re-read here.</remarks>
     public static void Write(string archivePath, string password, ArchiveCompression compression,
         IReadOnlyList<ArchiveItem> items, BackupManifest manifest,
@@ -76,8 +76,8 @@ internal static class ArchiveWriter
 
                 using (input)
                 {
-                    var lvl = AlreadyCompressed.Contains(Path.GetExtension(item.EntryName)) ? CompressionLevel.NoCompression : level;
-                    var entry = zip.CreateEntry(item.EntryName, lvl);
+                    var entryLevel = AlreadyCompressed.Contains(Path.GetExtension(item.EntryName)) ? CompressionLevel.NoCompression : level;
+                    var entry = zip.CreateEntry(item.EntryName, entryLevel);
                     entry.LastWriteTime = ClampZipDate(item.LastWriteUtc);
                     using var es = entry.Open();
                     try
@@ -111,10 +111,10 @@ internal static class ArchiveWriter
             }
 
             // Manifest is written last.
-            using var ms = zip.CreateEntry("__vaultguard/manifest.json", CompressionLevel.Optimal).Open();
+            using var manifestStream = zip.CreateEntry(BackupManifest.EntryName, CompressionLevel.Optimal).Open();
             // Written after all file entries, so its stamps already reflect every revert made
             // above.
-            JsonSerializer.Serialize(ms, manifest, JsonOptions.Compact);
+            JsonSerializer.Serialize(manifestStream, manifest, JsonOptions.Compact);
         }
     }
 

@@ -5,7 +5,6 @@
  * ransomware extensions, ransom-note names, and byte entropy of modified text-like files. A single
  * reason is enough to make the result suspicious.
  */
-using System.Buffers;
 using Fenrezo.VaultGuard.Core.Models;
 using Fenrezo.VaultGuard.Core.Sources;
 
@@ -73,17 +72,17 @@ public static class RansomwareDetector
     };
 
     public static RansomwareCheckResult Analyze(IReadOnlyDictionary<string, FileStamp> previous,
-        IReadOnlyList<ArchiveItem> current, RansomwareGuardSettings s, CancellationToken ct)
+        IReadOnlyList<ArchiveItem> current, RansomwareGuardSettings settings, CancellationToken ct)
     {
-        var r = new RansomwareCheckResult { PreviousCount = previous.Count };
+        var result = new RansomwareCheckResult { PreviousCount = previous.Count };
         // Lookups ignore case. If two items share an entry name, the later one replaces the
         // earlier.
-        var cur = new Dictionary<string, ArchiveItem>(StringComparer.OrdinalIgnoreCase);
-        foreach (var i in current) cur[i.EntryName] = i;
+        var currentByName = new Dictionary<string, ArchiveItem>(StringComparer.OrdinalIgnoreCase);
+        foreach (var i in current) currentByName[i.EntryName] = i;
 
         var modified = new List<ArchiveItem>();
         var added = new List<ArchiveItem>();
-        foreach (var item in cur.Values)
+        foreach (var item in currentByName.Values)
         {
             if (previous.TryGetValue(item.EntryName, out var prev))
             {
@@ -93,39 +92,39 @@ public static class RansomwareDetector
             }
             else added.Add(item);
         }
-        r.Modified = modified.Count;
-        r.Added = added.Count;
-        r.Deleted = previous.Keys.Count(k => !cur.ContainsKey(k));
+        result.Modified = modified.Count;
+        result.Added = added.Count;
+        result.Deleted = previous.Keys.Count(k => !currentByName.ContainsKey(k));
 
         // Small sets are skipped because a few edits would give a huge percentage. Math.Max keeps
         // the divisor at least 1.
-        if (previous.Count >= Math.Max(1, s.MinFilesForCheck))
+        if (previous.Count >= Math.Max(1, settings.MinFilesForCheck))
         {
             // Example: 1,000 previous files with 300 modified and 50 deleted gives 35%, which is
             // flagged if the threshold is 35 or lower. Added files are not counted.
-            double pct = ((r.Modified + r.Deleted) * 100.0) / previous.Count;
-            if (pct >= s.MaxChangedPercent)
-                r.Reasons.Add($"{pct:0.#}% of files were modified or deleted since the last backup (threshold {s.MaxChangedPercent}%).");
+            double pct = ((result.Modified + result.Deleted) * 100.0) / previous.Count;
+            if (pct >= settings.MaxChangedPercent)
+                result.Reasons.Add($"{pct:0.#}% of files were modified or deleted since the last backup (threshold {settings.MaxChangedPercent}%).");
         }
 
         // Only new or changed files are checked, so an unchanged old file with such an extension
         // is ignored. Three or more matches are needed to add a reason.
         var suspicious = added.Concat(modified)
             .Where(i => BadExtensions.Contains(Path.GetExtension(i.EntryName))).ToList();
-        r.SuspiciousExtensions = suspicious.Count;
+        result.SuspiciousExtensions = suspicious.Count;
         if (suspicious.Count >= 3)
-            r.Reasons.Add($"{suspicious.Count} files with known ransomware extensions, e.g. {string.Join(", ", suspicious.Take(3).Select(i => Path.GetFileName(i.EntryName)))}.");
+            result.Reasons.Add($"{suspicious.Count} files with known ransomware extensions, e.g. {string.Join(", ", suspicious.Take(3).Select(i => Path.GetFileName(i.EntryName)))}.");
 
         var notes = added.Where(i =>
         {
             var n = Path.GetFileNameWithoutExtension(i.EntryName).ToLowerInvariant();
             return NoteMarkers.Any(n.Contains);
         }).ToList();
-        r.RansomNotes = notes.Count;
+        result.RansomNotes = notes.Count;
         // Two matches are needed, so one file with a note-like name does not add a reason on its
         // own.
         if (notes.Count >= 2)
-            r.Reasons.Add($"{notes.Count} possible ransom notes appeared, e.g. {string.Join(", ", notes.Take(3).Select(i => Path.GetFileName(i.EntryName)))}.");
+            result.Reasons.Add($"{notes.Count} possible ransom notes appeared, e.g. {string.Join(", ", notes.Take(3).Select(i => Path.GetFileName(i.EntryName)))}.");
 
         // Only modified files of at least 512 bytes with a text-like extension are sampled, and no
         // more than 40, which limits disk reads.
@@ -135,19 +134,19 @@ public static class RansomwareDetector
         foreach (var item in candidates)
         {
             ct.ThrowIfCancellationRequested();
-            double ent = SampleEntropy(item.ReadPath);
-            if (ent < 0) continue;
-            r.EntropySampled++;
+            double entropy = SampleEntropy(item.ReadPath);
+            if (entropy < 0) continue;
+            result.EntropySampled++;
             // 7.8 bits per byte is close to the 8-bit maximum that random or encrypted data
             // reaches.
-            if (ent > 7.8) r.HighEntropy++;
+            if (entropy > 7.8) result.HighEntropy++;
         }
         // The percentage uses integer division. 3 of 5 gives 60 and is flagged, while 5 of 9 gives
         // 55 and is not. Fewer than five samples never flag.
-        if (r.EntropySampled >= 5 && r.HighEntropy * 100 / r.EntropySampled >= 60)
-            r.Reasons.Add($"{r.HighEntropy} of {r.EntropySampled} modified text/document files now contain random-looking (encrypted) data.");
+        if (result.EntropySampled >= 5 && result.HighEntropy * 100 / result.EntropySampled >= 60)
+            result.Reasons.Add($"{result.HighEntropy} of {result.EntropySampled} modified text/document files now contain random-looking (encrypted) data.");
 
-        return r;
+        return result;
     }
 
     /// <summary>Shannon entropy (bits per byte) of the file's first 64 KB; -1 on error.</summary>

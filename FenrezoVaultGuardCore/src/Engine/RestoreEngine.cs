@@ -20,7 +20,8 @@ public static class RestoreEngine
 {
     /// <summary>
     /// Builds a list of restore points (each = a chain prefix up to a specific version/time).
-    /// Each point is independently restorable: initial + all following diffs up to that sequence.
+    /// Each point lists the full backup and all following incrementals up to that sequence;
+    /// Complete says whether that list has no gap.
     /// </summary>
     public static List<RestorePoint> BuildRestorePoints(IEnumerable<RemoteFile> files)
     {
@@ -86,7 +87,7 @@ public static class RestoreEngine
     /// </summary>
     static BackupManifest? ReadManifest(ZipArchive zip)
     {
-        var entry = zip.GetEntry("__vaultguard/manifest.json");
+        var entry = zip.GetEntry(BackupManifest.EntryName);
         if (entry == null) return null;
         using var es = entry.Open();
         var m = JsonSerializer.Deserialize<BackupManifest>(es, JsonOptions.Compact);
@@ -98,12 +99,12 @@ public static class RestoreEngine
     /// <summary>
     /// Restores chain files in order (initial first, then diffs). Overwrites as needed.
     /// </summary>
-    public static Task<RestoreResult> RestoreAsync(IReadOnlyList<string> orderedFiles, RestoreOptions o,
+    public static Task<RestoreResult> RestoreAsync(IReadOnlyList<string> orderedFiles, RestoreOptions options,
         Action<string, double>? progress, CancellationToken ct)
     {
         return Task.Run(() =>
         {
-            Directory.CreateDirectory(o.TargetFolder);
+            Directory.CreateDirectory(options.TargetFolder);
             var result = new RestoreResult();
             // Paths written during this run; a later chain file may overwrite them even when
             // Overwrite is off, so a diff replaces the version the full set just extracted.
@@ -114,7 +115,7 @@ public static class RestoreEngine
             for (int idx = 0; idx < orderedFiles.Count; idx++)
             {
                 using var fs = File.OpenRead(orderedFiles[idx]);
-                using var dec = new DecryptingStream(fs, o.Password, false);
+                using var dec = new DecryptingStream(fs, options.Password, false);
                 using var zip = new ZipArchive(dec, ZipArchiveMode.Read);
                 var manifest = ReadManifest(zip);
                 if (manifest != null)
@@ -125,17 +126,17 @@ public static class RestoreEngine
                     seen.UnionWith(manifest.AllFiles.Keys);
                 }
                 // Directory entries are skipped because ExtractToFile needs a file path.
-                var entries = zip.Entries.Where(e => e.FullName != "__vaultguard/manifest.json" && !e.FullName.EndsWith('/')).ToList();
+                var entries = zip.Entries.Where(e => e.FullName != BackupManifest.EntryName && !e.FullName.EndsWith('/')).ToList();
                 for (int i = 0; i < entries.Count; i++)
                 {
                     ct.ThrowIfCancellationRequested();
                     var e = entries[i];
                     // Filter is a case-insensitive glob on the entry path, where * also spans
                     // folders, so "*.docx" matches at any depth; null or empty restores everything.
-                    if (!string.IsNullOrEmpty(o.Filter) && !System.IO.Enumeration.FileSystemName.MatchesSimpleExpression(o.Filter, e.FullName, ignoreCase: true)) continue;
-                    var dest = PathUtil.SafeCombine(o.TargetFolder, e.FullName);
+                    if (!string.IsNullOrEmpty(options.Filter) && !System.IO.Enumeration.FileSystemName.MatchesSimpleExpression(options.Filter, e.FullName, ignoreCase: true)) continue;
+                    var dest = PathUtil.SafeCombine(options.TargetFolder, e.FullName);
                     // Without Overwrite, an existing file is kept unless this run wrote it.
-                    if (o.Overwrite || !File.Exists(dest) || restored.Contains(e.FullName))
+                    if (options.Overwrite || !File.Exists(dest) || restored.Contains(e.FullName))
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                         e.ExtractToFile(dest, true);
@@ -158,7 +159,7 @@ public static class RestoreEngine
                     // longer does.
                     if (!seen.Contains(f) || result.Manifest.AllFiles.ContainsKey(f)) continue;
                     // A failed delete is ignored and the file stays counted as restored.
-                    try { File.Delete(PathUtil.SafeCombine(o.TargetFolder, f)); restored.Remove(f); result.FilesRemoved++; }
+                    try { File.Delete(PathUtil.SafeCombine(options.TargetFolder, f)); restored.Remove(f); result.FilesRemoved++; }
                     catch { }
                 }
             }
@@ -173,7 +174,7 @@ public static class RestoreEngine
     {
         return Task.Run(() =>
         {
-            int n = 0; long bytes = 0;
+            int entryCount = 0; long bytes = 0;
             // One 1 MiB buffer is reused for all entries; the data is only read, never kept.
             var buf = new byte[1024 * 1024];
             for (int idx = 0; idx < files.Count; idx++)
@@ -182,7 +183,7 @@ public static class RestoreEngine
                 using var dec = new DecryptingStream(fs, password, false);
                 using var zip = new ZipArchive(dec, ZipArchiveMode.Read);
                 // Every entry is read to its end, including the manifest and directory entries, so
-                // n counts all of them; any read or decrypt failure surfaces as an exception from
+                // entryCount counts all of them; any read or decrypt failure surfaces as an exception from
                 // the task.
                 var entries = zip.Entries;
                 for (int i = 0; i < entries.Count; i++)
@@ -191,11 +192,11 @@ public static class RestoreEngine
                     using var es = entries[i].Open();
                     int r;
                     while ((r = es.Read(buf, 0, buf.Length)) > 0) bytes += r;
-                    n++;
+                    entryCount++;
                     progress?.Invoke(entries[i].FullName, ((idx + (double)(i + 1) / Math.Max(1, entries.Count)) / files.Count) * 100);
                 }
             }
-            return (n, bytes);
+            return (entryCount, bytes);
         }, ct);
     }
 }

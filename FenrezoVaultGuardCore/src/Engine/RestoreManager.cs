@@ -59,7 +59,7 @@ public sealed class RestoreResult
 {
     public int FilesRestored { get; set; }
     public long Bytes { get; set; }
-    /// <summary>Manifest of the <b>restored archive</b> (its sequence, base and mode) – for the log.</summary>
+    /// <summary>Manifest of the last <b>restored archive</b> (its chain, sequence and whether it is full) – for the log.</summary>
     public BackupManifest? Manifest { get; set; }
     /// <summary>
     /// Archive entries that were removed from the target on purpose because a later incremental

@@ -59,8 +59,8 @@ public static class Retention
     {
         var files = await dest.ListAsync(folder, ct);
         var chains = GroupChains(files);
-        var del = SelectForDeletion(chains, policy, currentChainId, DateTime.Now);
-        foreach (var c in del)
+        var toDelete = SelectForDeletion(chains, policy, currentChainId, DateTime.Now);
+        foreach (var c in toDelete)
         {
             foreach (var f in c.Files)
             {

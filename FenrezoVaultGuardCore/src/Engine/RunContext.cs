@@ -18,12 +18,12 @@ public sealed class RunLog
     private int _warnings, _errors;
     public RunLog(RunRecord run) { _run = run; }
     public int Warnings => _warnings; public int Errors => _errors;
-    public void Info(string m) => Add("INFO", m);
-    public void Warn(string m) { Interlocked.Increment(ref _warnings); Add("WARN", m); }
-    public void Error(string m) { Interlocked.Increment(ref _errors); Add("ERROR", m); }
-    private void Add(string level, string m)
+    public void Info(string message) => Add("INFO", message);
+    public void Warn(string message) { Interlocked.Increment(ref _warnings); Add("WARN", message); }
+    public void Error(string message) { Interlocked.Increment(ref _errors); Add("ERROR", message); }
+    private void Add(string level, string message)
     {
-        var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{level}] {m}";
+        var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{level}] {message}";
         // The lock is the list itself, so other code locking the same list shares the guard.
         lock (_run.Log)
         {
@@ -32,27 +32,27 @@ public sealed class RunLog
             if (_run.Log.Count < 2000) _run.Log.Add(line);
             else if (_run.Log.Count == 2000) _run.Log.Add("... (log truncated, see log files)");
         }
-        FileLog.Write($"[{_run.JobName}] [{level}] {m}");
+        FileLog.Write($"[{_run.JobName}] [{level}] {message}");
     }
 }
 
 public sealed class ProgressReporter
 {
     private readonly IProgress<JobProgress>? _sink;
-    private readonly JobProgress _p;
+    private readonly JobProgress _progress;
     private DateTime _last;
 
     public ProgressReporter(BackupJob job, RunRecord run, IProgress<JobProgress>? sink)
     {
         _sink = sink;
-        _p = new JobProgress { JobId = job.Id, JobName = job.Name, RunId = run.RunId, StartedUtc = run.StartUtc };
+        _progress = new JobProgress { JobId = job.Id, JobName = job.Name, RunId = run.RunId, StartedUtc = run.StartUtc };
         _last = DateTime.MinValue;
     }
     /// <summary>
     /// Phase always publishes and clears the current item; its percent is not clamped.
     /// </summary>
-    public void Phase(string phase, double percent = 0) { _p.Phase = phase; _p.Percent = percent; _p.CurrentItem = ""; Publish(true); }
-    public void Update(double percent, string item = "") { _p.Percent = Math.Clamp(percent, 0, 100); _p.CurrentItem = item; Publish(false); }
+    public void Phase(string phase, double percent = 0) { _progress.Phase = phase; _progress.Percent = percent; _progress.CurrentItem = ""; Publish(true); }
+    public void Update(double percent, string item = "") { _progress.Percent = Math.Clamp(percent, 0, 100); _progress.CurrentItem = item; Publish(false); }
     private void Publish(bool force)
     {
         if (_sink == null) return;
@@ -61,7 +61,7 @@ public sealed class ProgressReporter
         if (!force && (DateTime.UtcNow - _last).TotalMilliseconds < 250) return;
         _last = DateTime.UtcNow;
         // A fresh copy is sent so the sink never sees later changes to the shared instance.
-        _sink.Report(new JobProgress { JobId = _p.JobId, JobName = _p.JobName, RunId = _p.RunId, StartedUtc = _p.StartedUtc, Phase = _p.Phase, Percent = _p.Percent, CurrentItem = _p.CurrentItem });
+        _sink.Report(new JobProgress { JobId = _progress.JobId, JobName = _progress.JobName, RunId = _progress.RunId, StartedUtc = _progress.StartedUtc, Phase = _progress.Phase, Percent = _progress.Percent, CurrentItem = _progress.CurrentItem });
     }
 }
 

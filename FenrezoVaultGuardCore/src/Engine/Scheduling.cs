@@ -17,8 +17,8 @@ public static class Scheduling
         DateTime? best = null;
         foreach (var s in job.Schedules.Where(s => s.Enabled))
         {
-            var n = s.GetNextOccurrence(baseLocal);
-            if (n != null && (best == null || n.Value < best)) best = n;
+            var next = s.GetNextOccurrence(baseLocal);
+            if (next != null && (best == null || next.Value < best)) best = next;
         }
         return best;
     }
