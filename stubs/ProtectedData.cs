@@ -37,7 +37,8 @@ public static class ProtectedData
     }
 
     /// <summary>
-    /// The machine's identity, falling back to its host name where no machine-id file exists.
+    /// The key: a hash of the machine's identity (its host name where no machine-id file exists)
+    /// and the optional entropy.
     /// </summary>
     private static byte[] Key(byte[]? entropy)
     {

@@ -3,6 +3,8 @@
  * and which Summary text is built; fields that belong to other types are ignored. Secrets live in
  * the Protected fields, and Summary is display text only and is not serialized.
  */
+using System.Text.Json.Serialization;
+
 namespace Fenrezo.VaultGuard.Core.Models;
 
 public class DestinationDefinition
@@ -48,7 +50,7 @@ public class DestinationDefinition
     /// —  S3: vault/jobs  (immutable 30d)". A local folder shows its label in brackets when one is
     /// set, and "  [disabled]" is appended to any summary when Enabled is false.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public string Summary => (Type switch
     {
         DestinationType.LocalFolder => Name + "  —  Disk: " + (string.IsNullOrEmpty(VolumeLabel) ? Path : "[" + VolumeLabel + "] " + Path) + (OfflineWhenIdle ? "  (offline when idle)" : ""),

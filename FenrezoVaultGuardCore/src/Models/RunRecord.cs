@@ -9,14 +9,14 @@ namespace Fenrezo.VaultGuard.Core.Models;
 
 public class RunRecord
 {
-    public string RunId { set; get; } = "";
+    public string RunId { get; set; } = "";
     public Guid JobId { get; set; }
-    public string JobName { set; get; } = "";
+    public string JobName { get; set; } = "";
     public DateTime StartUtc { get; set; }
     public DateTime? EndUtc { get; set; }
-    public string Trigger { set; get; } = "";
+    public string Trigger { get; set; } = "";
     public RunStatus Status { get; set; }
-    public string BackupType { set; get; } = "";
+    public string BackupType { get; set; } = "";
 
     public string ArchiveName { get; set; } = "";
     public int FilesTotal { get; set; }

@@ -38,13 +38,13 @@ public static class HistoryStore
             // Day names sort by date, so reading files and lines backwards yields newest first.
             foreach (var f in Directory.GetFiles(AppPaths.HistoryDir, "*.jsonl").OrderDescending())
             {
-                var day = new List<RunRecord>();
+                var dayRuns = new List<RunRecord>();
                 foreach (var line in File.ReadLines(f).Where(l => l.Length > 0))
                 {
                     var r = JsonSerializer.Deserialize<RunRecord>(line, JsonOptions.Compact);
-                    if (r != null && (jobId is null || r.JobId == jobId)) day.Add(r);
+                    if (r != null && (jobId is null || r.JobId == jobId)) dayRuns.Add(r);
                 }
-                result.AddRange(day.OrderByDescending(r => r.StartUtc));
+                result.AddRange(dayRuns.OrderByDescending(r => r.StartUtc));
                 if (result.Count >= max) break;
             }
         }

@@ -9,7 +9,7 @@ namespace Fenrezo.VaultGuard.Core.Util;
 
 public static class AclHelper
 {
-    private static readonly SecurityIdentifier System = new(WellKnownSidType.LocalSystemSid, null);
+    private static readonly SecurityIdentifier LocalSystem = new(WellKnownSidType.LocalSystemSid, null);
     private static readonly SecurityIdentifier Admins = new(WellKnownSidType.BuiltinAdministratorsSid, null);
 
     /// <summary>True when inheritance is cut and only SYSTEM and Administrators hold rights;
@@ -21,7 +21,7 @@ public static class AclHelper
             var acl = new DirectoryInfo(path).GetAccessControl();
             var rules = acl.GetAccessRules(true, true, typeof(SecurityIdentifier)).Cast<FileSystemAccessRule>().ToList();
             return acl.AreAccessRulesProtected && rules.Count > 0 &&
-                   rules.All(r => r.IdentityReference.Equals(System) || r.IdentityReference.Equals(Admins));
+                   rules.All(r => r.IdentityReference.Equals(LocalSystem) || r.IdentityReference.Equals(Admins));
         }
         catch { return false; }
     }
@@ -33,7 +33,7 @@ public static class AclHelper
         var acl = new DirectorySecurity();
         acl.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
         const InheritanceFlags inherit = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
-        acl.AddAccessRule(new FileSystemAccessRule(System, FileSystemRights.FullControl, inherit, PropagationFlags.None, AccessControlType.Allow));
+        acl.AddAccessRule(new FileSystemAccessRule(LocalSystem, FileSystemRights.FullControl, inherit, PropagationFlags.None, AccessControlType.Allow));
         acl.AddAccessRule(new FileSystemAccessRule(Admins, FileSystemRights.FullControl, inherit, PropagationFlags.None, AccessControlType.Allow));
         new DirectoryInfo(path).SetAccessControl(acl);
     }
