@@ -10,7 +10,6 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
 using Fenrezo.VaultGuard.Core.Ipc;
-using Fenrezo.VaultGuard.Core.Models;
 using Fenrezo.VaultGuard.Core.Storage;
 
 namespace Fenrezo.VaultGuard.Service;

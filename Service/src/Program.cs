@@ -2,9 +2,7 @@
  * Runs as a Windows service whose scheduler and pipe control workers share one configuration
  * provider and one job runner.
  */
-using Fenrezo.VaultGuard.Core.Storage;
 using Fenrezo.VaultGuard.Service;
-using Microsoft.Extensions.Logging;
 
 var builder = Host.CreateApplicationBuilder(args);
 builder.Services.AddWindowsService(o => o.ServiceName = "FenrezoVaultGuard");

@@ -8,7 +8,6 @@
  * paths it created, and a failed database throws, which ends this source (SourceCollector logs
  * it and goes on with the others), not the run.
  */
-using System.Data.Common;
 using System.Text;
 using Fenrezo.VaultGuard.Core.Models;
 using Fenrezo.VaultGuard.Core.Util;
@@ -164,9 +163,9 @@ public static class DatabaseDumper
         var tool = string.IsNullOrWhiteSpace(s.ToolPath) ? "mysqldump.exe" : s.ToolPath;
         // Credentials go through a temp option file instead of the command line (visible to any process).
         var cnf = Path.Combine(outDir, $"{Guid.NewGuid():N}.cnf");
-        // The user and password are quoted and escaped with dh, so a quote or backslash inside
+        // The user and password are quoted and escaped with EscapeOptionValue, so a quote or backslash inside
         // them stays part of the value.
-        await File.WriteAllTextAsync(cnf, $"[client]\nuser=\"{dh(s.Username)}\"\npassword=\"{dh(SecretProtector.Unprotect(s.ProtectedPassword))}\"\n", ct);
+        await File.WriteAllTextAsync(cnf, $"[client]\nuser=\"{EscapeOptionValue(s.Username)}\"\npassword=\"{EscapeOptionValue(SecretProtector.Unprotect(s.ProtectedPassword))}\"\n", ct);
         try
         {
             // A single null entry stands for the whole server and adds --all-databases instead of
@@ -318,5 +317,5 @@ public static class DatabaseDumper
     /// Escapes a value for a double-quoted entry in the MySQL option file by doubling each
     /// backslash and putting a backslash before each quote, so a"b\c is written as a\"b\\c.
     /// </summary>
-    internal static string dh(string v) => v.Replace("\\", "\\\\").Replace("\"", "\\\"");
+    internal static string EscapeOptionValue(string v) => v.Replace("\\", "\\\\").Replace("\"", "\\\"");
 }

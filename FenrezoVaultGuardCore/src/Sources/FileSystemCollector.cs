@@ -15,16 +15,16 @@ public static class FileSystemCollector
     public static List<ArchiveItem> Collect(string readRoot, string prefix, bool recurse, IReadOnlyList<string> exclusions,
         bool tracked, Action<string> warn, CancellationToken ct)
     {
-        var list = new List<ArchiveItem>();
+        var items = new List<ArchiveItem>();
         // A file as the source gives one entry named prefix/filename, and exclusions are not
         // applied to it.
         if (File.Exists(readRoot))
         {
             var fi = new FileInfo(readRoot);
-            list.Add(new ArchiveItem(prefix + "/" + fi.Name, fi.FullName, fi.Length, fi.LastWriteTimeUtc, tracked));
-            return list;
+            items.Add(new ArchiveItem(prefix + "/" + fi.Name, fi.FullName, fi.Length, fi.LastWriteTimeUtc, tracked));
+            return items;
         }
-        if (!Directory.Exists(readRoot)) { warn("Source path not found: " + readRoot); return list; }
+        if (!Directory.Exists(readRoot)) { warn("Source path not found: " + readRoot); return items; }
 
         // Patterns are changed to forward slashes and stripped of leading and trailing slashes, so
         // " \build\ " becomes "build"; blank patterns are dropped.
@@ -41,7 +41,7 @@ public static class FileSystemCollector
         {
             ct.ThrowIfCancellationRequested();
             var (dir, rel) = pending.Pop();
-            IEnumerable<System.IO.FileSystemInfo> entries;
+            IEnumerable<FileSystemInfo> entries;
             // The listing is materialised inside the try, so an access error raised during
             // enumeration is caught here. IgnoreInaccessible is off, so such folders become
             // warnings instead of being skipped silently.
@@ -62,11 +62,11 @@ public static class FileSystemCollector
                 }
                 else if (e is FileInfo fi)
                 {
-                    list.Add(new ArchiveItem(prefix + "/" + relChild, fi.FullName, fi.Length, fi.LastWriteTimeUtc, tracked));
+                    items.Add(new ArchiveItem(prefix + "/" + relChild, fi.FullName, fi.Length, fi.LastWriteTimeUtc, tracked));
                 }
             }
         }
-        return list;
+        return items;
     }
 
     internal static bool IsExcluded(string[] patterns, string name, string relPath)

@@ -49,7 +49,7 @@ public static class SourceCollector
                         var items = await Task.Run(() => FileSystemCollector.Collect(
                             readRoot, prefix, s.IncludeSubfolders, s.Exclusions, tracked: true, warn: log.Warn, ct), ct);
                         cs.Items.AddRange(items);
-                        log.Info($"Source '{s.Name}': {cs.Items.Count:N0} files, {Util.Format.Bytes(cs.Items.Sum(x => x.Size))}.");
+                        log.Info($"Source '{s.Name}': {cs.Items.Count:N0} files, {Format.Bytes(cs.Items.Sum(x => x.Size))}.");
                         result.Add(cs);
                         break;
                     }

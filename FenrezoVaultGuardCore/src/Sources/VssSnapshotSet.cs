@@ -86,8 +86,8 @@ public sealed class VssSnapshotSet : IDisposable
     public void Dispose()
     {
         // Null entries mark volumes without a snapshot and are skipped.
-        foreach (var kv in _volumes.Values)
-            if (kv is { } v) DeleteShadow(v.ShadowId);
+        foreach (var entry in _volumes.Values)
+            if (entry is { } snap) DeleteShadow(snap.ShadowId);
         _volumes.Clear();
     }
 
