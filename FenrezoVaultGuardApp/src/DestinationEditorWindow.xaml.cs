@@ -6,15 +6,13 @@
  * DeepClone result and check it with Validate; only Ok_Click, once its checks pass, writes into
  * Destination itself and sets DialogResult.
  */
-using System;
-using System.IO;
-using System.Linq;
-using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using Fenrezo.VaultGuard.Core.Destinations;
 using Fenrezo.VaultGuard.Core.Licensing;
 using Fenrezo.VaultGuard.Core.Models;
+using Fenrezo.VaultGuard.Core.Storage;
+using Fenrezo.VaultGuard.Core.Util;
 using Microsoft.Win32;
 
 namespace Fenrezo.VaultGuard.App;
@@ -40,10 +38,10 @@ public partial class DestinationEditorWindow : Window
             new Choice<DestinationType>("SFTP server", DestinationType.Sftp)
         }.Select(c => c with { Label = c.Label + Ui.ProTag(EditionPolicy.IsProDestination(c.Value)) }).ToArray();
 
-    public DestinationEditorWindow(DestinationDefinition d)
+    public DestinationEditorWindow(DestinationDefinition destination)
     {
         InitializeComponent();
-        Destination = d;
+        Destination = destination;
         TypeCombo.ItemsSource = Types;
         ProviderCombo.ItemsSource = Providers;
         LockMode.ItemsSource = new Choice<ObjectLockMode>[]
@@ -52,46 +50,46 @@ public partial class DestinationEditorWindow : Window
             new("Governance", ObjectLockMode.Governance)
         };
 
-        DestName.Text = d.Name;
-        DestEnabled.IsChecked = d.Enabled;
+        DestName.Text = destination.Name;
+        DestEnabled.IsChecked = destination.Enabled;
 
         // Path is shared by all four types and Username by NAS and SFTP, so each is loaded only
-        // into the panel that matches d.Type. The other boxes start empty instead of showing, say,
-        // an S3 prefix as a UNC path.
-        LocalPath.Text = d.Type == DestinationType.LocalFolder ? d.Path : "";
-        VolumeLabel.Text = d.VolumeLabel;
-        HardenAcl.IsChecked = d.HardenAcl;
-        OfflineIdle.IsChecked = d.OfflineWhenIdle;
-        DiskId.Text = d.DiskUniqueId;
+        // into the panel that matches destination.Type. The other boxes start empty instead of
+        // showing, say, an S3 prefix as a UNC path.
+        LocalPath.Text = destination.Type == DestinationType.LocalFolder ? destination.Path : "";
+        VolumeLabel.Text = destination.VolumeLabel;
+        HardenAcl.IsChecked = destination.HardenAcl;
+        OfflineIdle.IsChecked = destination.OfflineWhenIdle;
+        DiskId.Text = destination.DiskUniqueId;
 
-        SharePath.Text = d.Type == DestinationType.NetworkShare ? d.Path : "";
-        ShareUser.Text = d.Type == DestinationType.NetworkShare ? d.Username : "";
+        SharePath.Text = destination.Type == DestinationType.NetworkShare ? destination.Path : "";
+        ShareUser.Text = destination.Type == DestinationType.NetworkShare ? destination.Username : "";
 
-        S3Endpoint.Text = d.Endpoint;
-        S3Region.Text = d.Region;
-        S3Bucket.Text = d.Bucket;
-        S3Prefix.Text = d.Type == DestinationType.S3Compatible ? d.Path : "";
-        S3Key.Text = d.AccessKey;
-        LockDays.Text = d.ObjectLockDays.ToString();
+        S3Endpoint.Text = destination.Endpoint;
+        S3Region.Text = destination.Region;
+        S3Bucket.Text = destination.Bucket;
+        S3Prefix.Text = destination.Type == DestinationType.S3Compatible ? destination.Path : "";
+        S3Key.Text = destination.AccessKey;
+        LockDays.Text = destination.ObjectLockDays.ToString();
         // Index 0 is Compliance and index 1 is Governance, matching the order of the list assigned
         // above; any other saved mode shows as Governance.
-        LockMode.SelectedIndex = d.ObjectLockMode == ObjectLockMode.Compliance ? 0 : 1;
+        LockMode.SelectedIndex = destination.ObjectLockMode == ObjectLockMode.Compliance ? 0 : 1;
 
-        SftpHost.Text = d.Host;
+        SftpHost.Text = destination.Host;
         // A port of 0 or below is shown as the SFTP default 22.
-        SftpPort.Text = (d.Port > 0 ? d.Port : 22).ToString();
-        SftpUser.Text = d.Type == DestinationType.Sftp ? d.Username : "";
-        SftpKey.Text = d.PrivateKeyPath;
-        SftpPath.Text = d.Type == DestinationType.Sftp ? d.Path : "";
-        SftpFingerprint.Text = d.HostKeyFingerprint;
+        SftpPort.Text = (destination.Port > 0 ? destination.Port : 22).ToString();
+        SftpUser.Text = destination.Type == DestinationType.Sftp ? destination.Username : "";
+        SftpKey.Text = destination.PrivateKeyPath;
+        SftpPath.Text = destination.Type == DestinationType.Sftp ? destination.Path : "";
+        SftpFingerprint.Text = destination.HostKeyFingerprint;
 
         // This is set after the name and fields are filled, so the Type_Changed call it raises
         // sees the saved name and only replaces it if it is empty or a stock default.
-        TypeCombo.SelectedItem = Types.First(t => t.Value == d.Type);
-        if (d.Type == DestinationType.S3Compatible)
+        TypeCombo.SelectedItem = Types.First(t => t.Value == destination.Type);
+        if (destination.Type == DestinationType.S3Compatible)
         {
-            ProviderCombo.SelectedItem = !string.IsNullOrEmpty(d.Endpoint)
-                ? Providers.FirstOrDefault(p => p.Match.Length > 0 && d.Endpoint.Contains(p.Match, StringComparison.OrdinalIgnoreCase)) ?? Providers[^1]
+            ProviderCombo.SelectedItem = !string.IsNullOrEmpty(destination.Endpoint)
+                ? Providers.FirstOrDefault(p => p.Match.Length > 0 && destination.Endpoint.Contains(p.Match, StringComparison.OrdinalIgnoreCase)) ?? Providers[^1]
                 : Providers[2];
         }
         // Called directly so DiskIdPanel matches the saved checkbox state, because Click is not
@@ -140,17 +138,17 @@ public partial class DestinationEditorWindow : Window
 
     private void Type_Changed(object sender, SelectionChangedEventArgs e)
     {
-        var t = SelectedType;
-        LocalPanel.Visibility = t == DestinationType.LocalFolder ? Visibility.Visible : Visibility.Collapsed;
-        SharePanel.Visibility = t == DestinationType.NetworkShare ? Visibility.Visible : Visibility.Collapsed;
-        S3Panel.Visibility = t == DestinationType.S3Compatible ? Visibility.Visible : Visibility.Collapsed;
-        SftpPanel.Visibility = t == DestinationType.Sftp ? Visibility.Visible : Visibility.Collapsed;
+        var type = SelectedType;
+        LocalPanel.Visibility = type == DestinationType.LocalFolder ? Visibility.Visible : Visibility.Collapsed;
+        SharePanel.Visibility = type == DestinationType.NetworkShare ? Visibility.Visible : Visibility.Collapsed;
+        S3Panel.Visibility = type == DestinationType.S3Compatible ? Visibility.Visible : Visibility.Collapsed;
+        SftpPanel.Visibility = type == DestinationType.Sftp ? Visibility.Visible : Visibility.Collapsed;
 
         // The name is replaced only while it is empty or one of the stock names, so a name the
         // user typed survives a change of type.
         if (DestName.Text is "" or "Destination" or "Backup disk" or "NAS" or "Cloud" or "SFTP")
         {
-            DestName.Text = t switch
+            DestName.Text = type switch
             {
                 DestinationType.LocalFolder => "Backup disk",
                 DestinationType.NetworkShare => "NAS",
@@ -162,7 +160,7 @@ public partial class DestinationEditorWindow : Window
         // The first time S3 is chosen with no provider and an empty endpoint, Backblaze B2 is
         // selected; that selection raises Provider_Changed, which fills in its endpoint and
         // region.
-        if (t == DestinationType.S3Compatible && ProviderCombo.SelectedItem == null && string.IsNullOrEmpty(S3Endpoint.Text))
+        if (type == DestinationType.S3Compatible && ProviderCombo.SelectedItem == null && string.IsNullOrEmpty(S3Endpoint.Text))
         {
             ProviderCombo.SelectedIndex = 0;
         }
@@ -290,7 +288,7 @@ public partial class DestinationEditorWindow : Window
                 d.Username = ShareUser.Text.Trim();
                 if (SharePassword.Password.Length > 0)
                 {
-                    d.ProtectedPassword = Fenrezo.VaultGuard.Core.Util.SecretProtector.Protect(SharePassword.Password);
+                    d.ProtectedPassword = SecretProtector.Protect(SharePassword.Password);
                 }
                 break;
             case DestinationType.S3Compatible:
@@ -301,7 +299,7 @@ public partial class DestinationEditorWindow : Window
                 d.AccessKey = S3Key.Text.Trim();
                 if (S3Secret.Password.Length > 0)
                 {
-                    d.ProtectedSecretKey = Fenrezo.VaultGuard.Core.Util.SecretProtector.Protect(S3Secret.Password);
+                    d.ProtectedSecretKey = SecretProtector.Protect(S3Secret.Password);
                 }
                 // The lock days are parsed with 0 passed alongside the bounds 0 and 36500.
                 d.ObjectLockDays = Ui.ParseInt(LockDays.Text, 0, 0, 36500);
@@ -315,7 +313,7 @@ public partial class DestinationEditorWindow : Window
                 d.Username = SftpUser.Text.Trim();
                 if (SftpPassword.Password.Length > 0)
                 {
-                    d.ProtectedPassword = Fenrezo.VaultGuard.Core.Util.SecretProtector.Protect(SftpPassword.Password);
+                    d.ProtectedPassword = SecretProtector.Protect(SftpPassword.Password);
                 }
                 d.PrivateKeyPath = SftpKey.Text.Trim();
                 d.Path = SftpPath.Text.Trim();
@@ -378,7 +376,7 @@ public partial class DestinationEditorWindow : Window
     {
         // Builds into the DeepClone result rather than Destination, so a test with unsaved edits
         // never changes the edited object.
-        var d = BuildFromUi(Core.Storage.JsonOptions.DeepClone(Destination));
+        var d = BuildFromUi(JsonOptions.DeepClone(Destination));
         var error = Validate(d);
         if (error != null)
         {
@@ -405,7 +403,7 @@ public partial class DestinationEditorWindow : Window
 
     private void Ok_Click(object sender, RoutedEventArgs e)
     {
-        var d = BuildFromUi(Core.Storage.JsonOptions.DeepClone(Destination));
+        var d = BuildFromUi(JsonOptions.DeepClone(Destination));
         // The Pro check runs before validation, so a user without Pro is stopped at the licence
         // prompt before seeing field errors.
         if (EditionPolicy.IsProDestination(d.Type)

@@ -6,11 +6,7 @@
  * working lists. Only then does it copy every field and list back onto the same Job instance and
  * set DialogResult, so the caller reads its result from Job itself.
  */
-using System;
 using System.Collections.ObjectModel;
-using System.IO;
-using System.Linq;
-using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using Fenrezo.VaultGuard.Core.Destinations;
@@ -118,15 +114,15 @@ public partial class JobEditorWindow : Window
     /// </summary>
     private void Mode_Changed(object sender, SelectionChangedEventArgs e)
     {
-        var fullNeeded = (ModeCombo.SelectedItem as Choice<BackupMode>)?.Value == BackupMode.Incremental;
-        FullEveryPanel.Visibility = FullEveryLabel.Visibility = fullNeeded ? Visibility.Visible : Visibility.Collapsed;
+        var isIncremental = (ModeCombo.SelectedItem as Choice<BackupMode>)?.Value == BackupMode.Incremental;
+        FullEveryPanel.Visibility = FullEveryLabel.Visibility = isIncremental ? Visibility.Visible : Visibility.Collapsed;
     }
 
     #region Sources
 
     /// <summary>
     /// Any type other than Command or FileSystem gets the default name "Database". The list receives
-    /// window.Source, not the candidate object.
+    /// window.Source, which is the candidate as the editor filled it in.
     /// </summary>
     private void AddSource(SourceType type)
     {

@@ -8,17 +8,9 @@
  * path that first gathers the local backup files, downloading them to a temporary folder when
  * needed, and deletes that folder afterwards.
  */
-/*
- * Turns a backup job, its stored state and optional live progress into the text, brush and
- * progress values of one job grid row. Update recomputes every column on each call and then raises
- * one change notification for the whole row. Status follows a fixed priority: live progress first,
- * then the ransomware freeze, then the edition notice, then the last run result.
- */
-using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Runtime.Versioning;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -33,7 +25,6 @@ using Fenrezo.VaultGuard.Core.Models;
 using Fenrezo.VaultGuard.Core.Storage;
 using Fenrezo.VaultGuard.Core.Util;
 using Microsoft.Win32;
-using WpfMessageBox = System.Windows.MessageBox;
 // System.ComponentModel (INotifyPropertyChanged of JobRow) has its own LicenseManager and
 // LicenseException; these aliases make the names the window uses mean VaultGuard's licensing.
 using LicenseException = Fenrezo.VaultGuard.Core.Licensing.LicenseException;
@@ -139,13 +130,13 @@ public partial class MainWindow : Window
             else
             {
                 // When the pipe gives no reply, the service controller status separates two cases:
-                // null means the service is not installed, and any other value means it is
-                // installed but not answering and names its state.
-                var svc = ServiceManager.GetStatus();
-                ServiceDot.Fill = svc is null ? Brushes.OrangeRed : Brushes.Orange;
-                ServiceStatusText.Text = svc is null
+                // null means the service is not installed (or its state could not be read), and any
+                // other value means it is installed but not answering and names its state.
+                var serviceStatus = ServiceManager.GetStatus();
+                ServiceDot.Fill = serviceStatus is null ? Brushes.OrangeRed : Brushes.Orange;
+                ServiceStatusText.Text = serviceStatus is null
                     ? "Service NOT installed – Settings ▸ Install service"
-                    : $"Service {svc}";
+                    : $"Service {serviceStatus}";
             }
             ServiceDetail.Text = "Service status: " + ServiceManager.StatusText;
 
@@ -281,7 +272,7 @@ public partial class MainWindow : Window
     /// Maps the selected row back to the job instance in _config by id. The result is null when
     /// nothing is selected or when the job has since been removed.
     /// </summary>
-    private BackupJob? SelectedJob => (JobsGrid.SelectedItem as JobRow) is { } row
+    private BackupJob? SelectedJob => JobsGrid.SelectedItem is JobRow row
         ? _config.Jobs.FirstOrDefault(j => j.Id == row.Id) : null;
 
     private BackupJob? RequireJob()
@@ -431,11 +422,11 @@ public partial class MainWindow : Window
         HistoryGrid.ItemsSource = HistoryStore.ReadRecent(1000, id);
     }
 
-    private void HistoryFilter_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void HistoryFilter_Changed(object sender, SelectionChangedEventArgs e)
         => RefreshHistory();
     private void RefreshHistory_Click(object sender, RoutedEventArgs e) => RefreshHistory();
 
-    private void HistoryGrid_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void HistoryGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // With no run selected, for example after the grid is refilled, the details pane is
         // cleared.
@@ -474,7 +465,7 @@ public partial class MainWindow : Window
         RestoreJob.SelectedItem = _config.Jobs.FirstOrDefault(j => j.Id == selected) ?? _config.Jobs.FirstOrDefault();
     }
 
-    private void RestoreJob_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void RestoreJob_Changed(object sender, SelectionChangedEventArgs e)
     {
         // Lists the selected job's destinations and preselects the first. Loaded restore points
         // are cleared because they belong to the previous job.
@@ -753,9 +744,9 @@ public partial class MainWindow : Window
     /// <summary>
     /// Builds a text checklist per job. Only enabled destinations count. An off-site copy is any S3
     /// or SFTP destination. The immutable check needs an S3 destination with object-lock days above
-    /// zero, or a directory destination set to go offline when idle. The ACL check passes when
-    /// every directory destination is hardened, and also passes when there are none. Example: one
-    /// enabled, unhardened directory and a last success three days ago gives ✘ for copies,
+    /// zero, or a local-folder destination set to go offline when idle. The ACL check passes when
+    /// every local-folder destination is hardened, and also passes when there are none. Example: one
+    /// enabled, unhardened local folder and a last success three days ago gives ✘ for copies,
     /// off-site, immutable, ACL and recent success.
     /// </summary>
     private void RefreshAdvisor()
@@ -767,20 +758,20 @@ public partial class MainWindow : Window
         {
             var state = StateStore.Load(job.Id);
             var dests = job.Destinations.Where(d => d.Enabled).ToList();
-            var hasCloudCopy = dests.Any(d => d.Type is DestinationType.S3Compatible or DestinationType.Sftp);
+            var hasOffsiteCopy = dests.Any(d => d.Type is DestinationType.S3Compatible or DestinationType.Sftp);
             var hasObjectLock = dests.Any(d => d.Type == DestinationType.S3Compatible && d.ObjectLockDays > 0);
             var hasOffline = dests.Any(d => d.Type == DestinationType.LocalFolder && d.OfflineWhenIdle);
-            var localOnlyNas = dests.Where(d => d.Type == DestinationType.LocalFolder).All(d => d.HardenAcl);
+            var localFoldersHardened = dests.Where(d => d.Type == DestinationType.LocalFolder).All(d => d.HardenAcl);
             // The recent-success check requires the last success to be later than exactly two days
             // before now, which is the 48 h shown in the text.
-            var recent = state.LastSuccessUtc is { } ls && ls > DateTime.UtcNow.AddDays(-2);
+            var hasRecentSuccess = state.LastSuccessUtc is { } lastSuccess && lastSuccess > DateTime.UtcNow.AddDays(-2);
             sb.AppendLine($"■ {job.Name}{(job.Enabled ? "" : "  (disabled)")}");
             Line(sb, true, "AES-256-GCM encryption of every backup (always on)");
             Line(sb, !string.IsNullOrEmpty(job.ProtectedPassword), "Encryption password set");
             Line(sb, dests.Count >= 2, $"At least 2 backup copies / destinations ({dests.Count})");
-            Line(sb, hasCloudCopy, "Off-site copy (cloud S3/B2 or remote SFTP)");
+            Line(sb, hasOffsiteCopy, "Off-site copy (cloud S3/B2 or remote SFTP)");
             Line(sb, hasObjectLock || hasOffline, "Immutable (S3 Object Lock) or offline (disk offline when idle) copy");
-            Line(sb, localOnlyNas, "Local backup folders restricted to SYSTEM/Administrators");
+            Line(sb, localFoldersHardened, "Local backup folders restricted to SYSTEM/Administrators");
             var pro = LicenseManager.IsPro;
             // The ransomware lines pass only with Pro and the job's guard enabled. In the Free
             // edition they show ✘ with a "(Pro)" note.
@@ -792,7 +783,7 @@ public partial class MainWindow : Window
                 sb.AppendLine("   🔒 Uses Pro features – this job does NOT run in the Free edition: " + string.Join(' ', violations));
             Line(sb, job.UseVss, "Volume Shadow Copy for open files");
             Line(sb, job.Schedules.Any(s => s.Enabled), "Automatic schedule");
-            Line(sb, recent, $"Successful backup in the last 48 h (last: {state.LastSuccessUtc?.ToLocalTime().ToString("yyyy-MM-dd HH:mm") ?? "never"})");
+            Line(sb, hasRecentSuccess, $"Successful backup in the last 48 h (last: {state.LastSuccessUtc?.ToLocalTime().ToString("yyyy-MM-dd HH:mm") ?? "never"})");
             if (state.RetentionFrozen) sb.AppendLine("   ⚠ RANSOMWARE ALERT active – backups frozen.");
             sb.AppendLine();
         }
@@ -812,43 +803,43 @@ public partial class MainWindow : Window
     {
         // Copies the stored settings into the controls. The SMTP password box is never filled, so
         // a stored password is not shown.
-        var s = _config.Settings;
-        StagingFolder.Text = s.StagingFolder;
-        MaxJobs.Text = s.MaxConcurrentJobs.ToString();
+        var settings = _config.Settings;
+        StagingFolder.Text = settings.StagingFolder;
+        MaxJobs.Text = settings.MaxConcurrentJobs.ToString();
 
-        var m = s.Email;
-        EmailEnabled.IsChecked = m.Enabled;
-        SmtpHost.Text = m.SmtpHost;
-        SmtpPort.Text = m.SmtpPort.ToString();
-        SmtpSsl.IsChecked = m.UseSsl;
-        SmtpUser.Text = m.Username;
-        MailFrom.Text = m.From;
-        MailTo.Text = m.To;
-        NotifySuccess.IsChecked = m.NotifyOnSuccess;
-        NotifyWarning.IsChecked = m.NotifyOnWarning;
-        NotifyFailure.IsChecked = m.NotifyOnFailure;
+        var email = settings.Email;
+        EmailEnabled.IsChecked = email.Enabled;
+        SmtpHost.Text = email.SmtpHost;
+        SmtpPort.Text = email.SmtpPort.ToString();
+        SmtpSsl.IsChecked = email.UseSsl;
+        SmtpUser.Text = email.Username;
+        MailFrom.Text = email.From;
+        MailTo.Text = email.To;
+        NotifySuccess.IsChecked = email.NotifyOnSuccess;
+        NotifyWarning.IsChecked = email.NotifyOnWarning;
+        NotifyFailure.IsChecked = email.NotifyOnFailure;
     }
 
     private EmailSettings EmailFromUi()
     {
         // Starts from a deep clone of the stored settings. Fields the UI leaves alone, such as a
         // stored password, carry over unchanged.
-        var m = _config.Settings.Email.DeepClone();
-        m.Enabled = EmailEnabled.IsChecked == true;
-        m.SmtpHost = SmtpHost.Text.Trim();
+        var email = _config.Settings.Email.DeepClone();
+        email.Enabled = EmailEnabled.IsChecked == true;
+        email.SmtpHost = SmtpHost.Text.Trim();
         // Passes 587, together with the TCP port limits 1 and 65535, to Ui.ParseInt.
-        m.SmtpPort = Ui.ParseInt(SmtpPort.Text, 587, 1, 65535);
-        m.UseSsl = SmtpSsl.IsChecked == true;
-        m.Username = SmtpUser.Text.Trim();
+        email.SmtpPort = Ui.ParseInt(SmtpPort.Text, 587, 1, 65535);
+        email.UseSsl = SmtpSsl.IsChecked == true;
+        email.Username = SmtpUser.Text.Trim();
         // A new password is protected only when one was typed. An empty box keeps the stored
         // password.
-        if (SmtpPassword.Password.Length > 0) m.ProtectedPassword = SecretProtector.Protect(SmtpPassword.Password);
-        m.From = MailFrom.Text.Trim();
-        m.To = MailTo.Text.Trim();
-        m.NotifyOnSuccess = NotifySuccess.IsChecked == true;
-        m.NotifyOnWarning = NotifyWarning.IsChecked == true;
-        m.NotifyOnFailure = NotifyFailure.IsChecked == true;
-        return m;
+        if (SmtpPassword.Password.Length > 0) email.ProtectedPassword = SecretProtector.Protect(SmtpPassword.Password);
+        email.From = MailFrom.Text.Trim();
+        email.To = MailTo.Text.Trim();
+        email.NotifyOnSuccess = NotifySuccess.IsChecked == true;
+        email.NotifyOnWarning = NotifyWarning.IsChecked == true;
+        email.NotifyOnFailure = NotifyFailure.IsChecked == true;
+        return email;
     }
 
     private void SaveSettings_Click(object sender, RoutedEventArgs e)
@@ -920,7 +911,7 @@ public partial class MainWindow : Window
         EditionBadge.Background = pro
             ? new SolidColorBrush(Color.FromRgb(0xF5, 0xB7, 0x00))
             : new SolidColorBrush(Color.FromRgb(0x5F, 0x6B, 0x7A));
-        EditionText.Foreground = pro ? (System.Windows.Media.Brush)FindResource("Navy") : Brushes.White;
+        EditionText.Foreground = pro ? (Brush)FindResource("Navy") : Brushes.White;
         UpgradeButton.Visibility = pro ? Visibility.Collapsed : Visibility.Visible;
         Title = pro
             ? "Fenrezo VaultGuard Pro"
@@ -1067,6 +1058,12 @@ public partial class MainWindow : Window
     }
 }
 
+/*
+ * Turns a backup job, its stored state and optional live progress into the text, brush and
+ * progress values of one job grid row. Update recomputes every column on each call and then raises
+ * one change notification for the whole row. Status follows a fixed priority: live progress first,
+ * then the ransomware freeze, then the edition notice, then the last run result.
+ */
 /// <summary>
 /// One row of the jobs DataGrid.
 /// </summary>

@@ -75,22 +75,23 @@ public partial class SourceEditorWindow : Window
     /// </summary>
     private SourceType SelectedType => (TypeCombo.SelectedItem as Choice<SourceType>)?.Value ?? SourceType.FileSystem;
 
-    private void Type_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void Type_Changed(object sender, SelectionChangedEventArgs e)
     {
         var type = SelectedType;
         FsPanel.Visibility = type == SourceType.FileSystem ? Visibility.Visible : Visibility.Collapsed;
         CmdPanel.Visibility = type == SourceType.Command ? Visibility.Visible : Visibility.Collapsed;
 
-        var db = type is SourceType.SqlServer or SourceType.MySql or SourceType.PostgreSql or SourceType.MongoDb;
-        DbPanel.Visibility = db ? Visibility.Visible : Visibility.Collapsed;
-        TestButton.Visibility = db ? Visibility.Visible : Visibility.Collapsed;
+        var isDatabase = type is SourceType.SqlServer or SourceType.MySql or SourceType.PostgreSql or SourceType.MongoDb;
+        DbPanel.Visibility = isDatabase ? Visibility.Visible : Visibility.Collapsed;
+        TestButton.Visibility = isDatabase ? Visibility.Visible : Visibility.Collapsed;
 
-        var sql = type == SourceType.SqlServer;
+        var isSqlServer = type == SourceType.SqlServer;
         // Only SQL Server shows the server backup folder and the Windows authentication box. The
-        // other three database types show the dump tool path instead, hence db && !sql.
-        DbBakLabel.Visibility = DbBakFolder.Visibility = sql ? Visibility.Visible : Visibility.Collapsed;
-        DbIntegrated.Visibility = sql ? Visibility.Visible : Visibility.Collapsed;
-        DbToolLabel.Visibility = DbTool.Visibility = DbToolButton.Visibility = (db && !sql) ? Visibility.Visible : Visibility.Collapsed;
+        // other three database types show the dump tool path instead, hence
+        // isDatabase && !isSqlServer.
+        DbBakLabel.Visibility = DbBakFolder.Visibility = isSqlServer ? Visibility.Visible : Visibility.Collapsed;
+        DbIntegrated.Visibility = isSqlServer ? Visibility.Visible : Visibility.Collapsed;
+        DbToolLabel.Visibility = DbTool.Visibility = DbToolButton.Visibility = (isDatabase && !isSqlServer) ? Visibility.Visible : Visibility.Collapsed;
         DbHint.Text = type switch
         {
             SourceType.SqlServer => "Uses native BACKUP DATABASE (COPY_ONLY, CHECKSUM) – consistent while the database is online and does not disturb your own SQL backup chain. With Windows authentication the service account (NT AUTHORITY\\SYSTEM) needs the db_backupoperator role (or sysadmin).",
@@ -193,8 +194,7 @@ public partial class SourceEditorWindow : Window
             // Disabling the whole window blocks further clicks and edits while the test is
             // awaited. The finally block restores it whether the test returns or throws.
             IsEnabled = false;
-            var source = BuildFromUi();
-            var result = await DatabaseDumper.TestAsync(source, CancellationToken.None);
+            var result = await DatabaseDumper.TestAsync(BuildFromUi(), CancellationToken.None);
             Ui.Info(this, result);
         }
         catch (Exception ex)
